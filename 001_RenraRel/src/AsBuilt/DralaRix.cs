@@ -159,7 +159,10 @@ namespace RenraRel.AsBuilt
         public SurveyPoint Design, Measured;
         public double? EastMm, NorthMm, PlanMm, LevelMm, OffsetMm, Chainage, NormalMm;
         public int Status; // 0 pass, 1 fail, 2 unavailable
+        public static class Result { public const int Within = 0, Outside = 1; }
     }
+    public static class CheckStatus { public const int Pass = 0, Fail = 1, NotChecked = 2; }
+    public static class CheckMode { public const int Piles = 0, Levels = 1, Walls = 2; }
     public class CheckResult
     {
         public List<CheckRow> Rows = new System.Collections.Generic.List<CheckRow>();

@@ -1,5 +1,5 @@
 using Autodesk.AutoCAD.ApplicationServices; using Autodesk.AutoCAD.Runtime; using System; using System.Drawing; using System.Windows.Forms; using System.Linq; using System.Collections.Generic; using System.Globalization;
-using AcApp=Autodesk.AutoCAD.ApplicationServices.Application; using VdAcApp=Autodesk.AutoCAD.ApplicationServices.Core.Application;
+using AcApp=Autodesk.AutoCAD.ApplicationServices.Application; using VdAcApp=Autodesk.AutoCAD.ApplicationServices.Core.Application; using Exception=System.Exception;
 namespace RenraRel.Workspace {
 /// <summary>
 /// Called from the scripting language as (ic-managed-form text), where text is one form
