@@ -1,3 +1,4 @@
+using System;
 using System.Linq;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
@@ -24,6 +25,28 @@ namespace RenraRel.Tests
                 grid.Rows[0].Cells[5].Value = "11,3";
                 var said = Ui.Answering(() => Ui.Click(w, "Calculate"));
                 Assert.Equal(new[] { "Enter a finite decimal number using a decimal point." }, said);
+            }
+        }
+    
+
+        [Fact]
+        public void AssetRegisterFlagsRepeatedIdsAndPlacesItsTable()
+        {
+            var doc = Drawing.Open();
+            Func<string, double, BlockReference> asset = (id, e) => { var b = new BlockReference(new Point3d(e, 5, 1.5), ObjectId.Null); b.AttributeCollection.AppendAttribute(new AttributeReference { TextString = id }); return b; };
+            var point = new DBPoint(new Point3d(7, 8, 9));
+            var ids = Drawing.Add(doc, asset("A1", 1), asset(" a1", 2), point);
+            using (var w = new ScheduleWindow(doc, false))
+            {
+                w.Show(); Drawing.Answer(doc, "ALL", "50,60");
+                Ui.Click(w, "Select points");
+                var grid = Ui.Find<System.Windows.Forms.DataGridView>(w);
+                Assert.Equal(new[] { "A1 0 " + ids[0] + " 1.000 5.000 1.500 DUPLICATE", "a1 0 " + ids[1] + " 2.000 5.000 1.500 DUPLICATE", ids[2] + " 0 " + ids[2] + " 7.000 8.000 9.000 Yes" },
+                    grid.Rows.Cast<System.Windows.Forms.DataGridViewRow>().Select(r => string.Join(" ", r.Cells.Cast<System.Windows.Forms.DataGridViewCell>().Select(c => c.Value))));
+                Ui.Click(w, "Insert table");
+                var table = Drawing.Entities(doc, "IC-SCHEDULES").OfType<Table>().Single();
+                Assert.Equal(new[] { "ASSET REGISTER | metres", "ID", "a1" }, new[] { table.Cells[0, 0].TextString, table.Cells[1, 0].TextString, table.Cells[3, 0].TextString });
+                Assert.Equal(new Point3d(50, 60, 0), table.Position);
             }
         }
     }
