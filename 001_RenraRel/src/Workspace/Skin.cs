@@ -16,7 +16,7 @@ namespace RenraRel.Workspace {
   /// black text becomes Ink. Coloured accents, such as teal headings and the navy banner, are kept.
   /// </summary>
   public static void Apply(Form form){Paint(form);}
-  static void Paint(Control c){bool field=c is TextBoxBase||c is ComboBox||c is UpDownBase||c is ButtonBase||c is ListBox||c is DataGridView;if(c.BackColor.GetBrightness()>.8f)c.BackColor=field?Skin.Panel:Skin.Bg;if(c.ForeColor.GetBrightness()<.5f&&c.ForeColor.GetSaturation()<=.5f)c.ForeColor=Skin.Ink;
+  static void Paint(Control c){bool field=c is TextBoxBase||c is ComboBox||c is UpDownBase||c is ButtonBase||c is ListBox||c is DataGridView;if(c.BackColor.GetBrightness()>.8f)c.BackColor=field?Skin.Panel:Skin.Bg;if(c.ForeColor.GetBrightness()<.5f&&c.ForeColor.GetSaturation()<.75f)c.ForeColor=Skin.Ink;
    if(c is ButtonBase b&&b.FlatStyle==FlatStyle.Flat)b.FlatAppearance.BorderColor=Skin.Line;
    if(c is DataGridView g){g.BackgroundColor=Skin.Panel;g.GridColor=Skin.Line;g.DefaultCellStyle.BackColor=Skin.Bg;g.DefaultCellStyle.ForeColor=Skin.Ink;g.ColumnHeadersDefaultCellStyle.BackColor=Skin.Panel;g.ColumnHeadersDefaultCellStyle.ForeColor=Skin.Teal;}
    foreach(Control child in c.Controls)Paint(child);}
