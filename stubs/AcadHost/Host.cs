@@ -82,7 +82,12 @@ namespace AcadHost
                 else doc.Editor.WriteMessage("\nUnknown command \"" + name.ToUpperInvariant() + "\".\n");
             }
             while (doc.Queued.Count > 0)
-                foreach (var word in doc.Queued.Dequeue().Split(new[] { ' ', '\n', '\r' }, StringSplitOptions.RemoveEmptyEntries)) Execute(word);
+            {
+                // A space or a new line is Enter; a last word without one stays typed and doesn't run.
+                var text = doc.Queued.Dequeue(); var words = text.Split(new[] { ' ', '\n', '\r' }, StringSplitOptions.RemoveEmptyEntries);
+                bool entered = text.Length > 0 && char.IsWhiteSpace(text[text.Length - 1]);
+                for (int i = 0; i < words.Length; i++) if (entered || i < words.Length - 1) Execute(words[i]); else doc.Editor.WriteMessage("\nCommand: " + words[i] + "\n");
+            }
         }
 
         /// <summary>Each run gets an instance of the command's class, as AutoCAD gives one per drawing.</summary>
