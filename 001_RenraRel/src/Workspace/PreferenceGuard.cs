@@ -45,9 +45,9 @@ namespace RenraRel.Workspace {
         void LispStart(object sender,LispWillStartEventArgs e) { try { LispStartCore(sender,e); } catch(Exception ex) { Log(ex); } }
         /// <summary>
         /// Every Lisp start pushes an entry, managed or not, so each end pops its own match. Only
-        /// expressions like "(c:ICPTS)" or "-ICX" count as managed.
+        /// expressions like "(c:ICPTS)", "-ICX" or "(ic-managed-form …)" count as managed.
         /// </summary>
-        void LispStartCore(object sender,LispWillStartEventArgs e) { Document d=sender as Document; State s; if(d==null||e==null||!states.TryGetValue(d,out s)) return; bool managed=Regex.IsMatch(e.FirstLine??"",@"^\s*\(?\s*(?:C:)?[-_.]*IC[A-Z0-9_]+(?:\s|\)|$)",RegexOptions.IgnoreCase); s.Lisp.Push(managed); if(managed) Begin(d,s); }
+        void LispStartCore(object sender,LispWillStartEventArgs e) { Document d=sender as Document; State s; if(d==null||e==null||!states.TryGetValue(d,out s)) return; bool managed=Regex.IsMatch(e.FirstLine??"",@"^\s*\(?\s*(?:C:)?[-_.]*IC[-A-Z0-9_]+(?:\s|\)|$)",RegexOptions.IgnoreCase); s.Lisp.Push(managed); if(managed) Begin(d,s); }
         void LispEnd(object sender,EventArgs e) { try { LispEndCore(sender,e); } catch(Exception ex) { Log(ex); } }
         /// <summary>
         /// The Count check skips an end that has no tracked start.
