@@ -26,8 +26,8 @@ namespace RenraRel.Workspace {
   /// Every row is read again from the grid, so typed cover levels count. A blank cover is null.
   /// </summary>
   void Calculate(){if(Grid.Rows.Count==0)throw new ArgumentException("Select pipes first.");double d=Geometry.Number(bore.Text),t=Geometry.Number(wall.Text);var list=new List<string[]>();
-   for(int i=0;i<Grid.Rows.Count;i++){Func<int,double?> cover=c=>string.IsNullOrWhiteSpace(Convert.ToString(Grid.Rows[i].Cells[c].Value))?(double?)null:N(i,c);var p=Geometry.Pipe(N(i,1),N(i,2),N(i,3),d,t,cover(4),cover(5));
-    var row=new[]{Convert.ToString(Grid.Rows[i].Cells[0].Value),Geometry.M(p.Length),Geometry.M(N(i,2)),Geometry.M(N(i,3)),cover(4).HasValue?Geometry.M(cover(4).Value):"",cover(5).HasValue?Geometry.M(cover(5).Value):"",Geometry.M(p.Fall),double.IsInfinity(p.Gradient)?"—":Geometry.M(p.Gradient),p.MinimumCover.HasValue?Geometry.M(p.MinimumCover.Value):"—",p.Status};list.Add(row);}
+   for(int i=0;i<Grid.Rows.Count;i++){Func<int,double?> cover=c=>string.IsNullOrWhiteSpace(Convert.ToString(Grid.Rows[i].Cells[c].Value))?(double?)null:N(i,c);double start=N(i,2),end=N(i,3);double? startCover=cover(4),endCover=cover(5);var p=Geometry.Pipe(N(i,1),start,end,d,t,startCover,endCover);
+    var row=new[]{Convert.ToString(Grid.Rows[i].Cells[0].Value),Geometry.M(p.Length),Geometry.M(start),Geometry.M(end),startCover.HasValue?Geometry.M(startCover.Value):"",endCover.HasValue?Geometry.M(endCover.Value):"",Geometry.M(p.Fall),double.IsInfinity(p.Gradient)?"—":Geometry.M(p.Gradient),p.MinimumCover.HasValue?Geometry.M(p.MinimumCover.Value):"—",p.Status};list.Add(row);}
    rows=list;for(int i=0;i<rows.Count;i++)for(int c=6;c<10;c++)Grid.Rows[i].Cells[c].Value=rows[i][c];Status.Text=rows.Count+" pipes calculated; "+rows.Count(r=>r[9]!="FALL")+" need review.";}
   void Assets(){var ids=Cad.Select(Doc,Handle,"Select points, circles or blocks for the register: ","POINT,CIRCLE,INSERT",false);if(ids==null)return;var points=Cad.Points(Doc,ids);
    var count=points.GroupBy(p=>p.Id.Trim(),StringComparer.OrdinalIgnoreCase).ToDictionary(g=>g.Key,g=>g.Count(),StringComparer.OrdinalIgnoreCase);
