@@ -10,7 +10,7 @@ namespace RenraRel.Tests
     public class GeometryWindowTests
     {
         static Line L(double x0, double y0, double z0, double x1, double y1, double z1) => new Line(new Point3d(x0, y0, z0), new Point3d(x1, y1, z1));
-        static string[][] Rows(Form w) => Ui.Find<DataGridView>(w).Rows.Cast<DataGridViewRow>().Select(r => r.Cells.Cast<DataGridViewCell>().Select(c => (string)c.Value).ToArray()).ToArray();
+        static string[][] Rows(Form w) => Ui.Rows(w).Select(r => r.Cast<string>().ToArray()).ToArray();
 
         [Fact]
         public void CheckFindsGapZJumpDuplicateAndCrossingAndMarksThem()

@@ -11,7 +11,7 @@ namespace RenraRel.Tests
     {
         static Point3d P(double x, double y, double z) => new Point3d(x, y, z);
         static Face F(Point3d a, Point3d b, Point3d c, Point3d d) => new Face(a, b, c, d, true, true, true, true);
-        static string[][] Rows(Form w) => Ui.Find<DataGridView>(w).Rows.Cast<DataGridViewRow>().Select(r => r.Cells.Cast<DataGridViewCell>().Select(c => (string)c.Value).ToArray()).ToArray();
+        static string[][] Rows(Form w) => Ui.Rows(w).Select(r => r.Cast<string>().ToArray()).ToArray();
 
         [Fact]
         public void ProfileFollowsRouteZAndIsDrawnOnItsLayer()

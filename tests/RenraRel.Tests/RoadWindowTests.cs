@@ -9,7 +9,7 @@ namespace RenraRel.Tests
 {
     public class RoadWindowTests
     {
-        static string[] Rows(Control w) => Ui.Find<DataGridView>(w).Rows.Cast<DataGridViewRow>().Select(r => string.Join(" ", r.Cells.Cast<DataGridViewCell>().Select(c => c.Value))).ToArray();
+        static string[] Rows(Control w) => Ui.Rows(w).Select(r => string.Join(" ", r)).ToArray();
 
         [Fact]
         public void SettingOutPointsFollowTheAlignmentAtAnOffset()

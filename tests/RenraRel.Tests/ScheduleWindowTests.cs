@@ -21,7 +21,7 @@ namespace RenraRel.Tests
                 var grid = Ui.Find<System.Windows.Forms.DataGridView>(w);
                 grid.Rows[0].Cells[4].Value = "11.5"; grid.Rows[0].Cells[5].Value = "11.3";
                 Ui.Click(w, "Calculate");
-                Assert.Equal(new object[] { pipe, "40.000", "10.200", "10.000", "11.5", "11.3", "0.200", "200.000", "1.135", "FALL" }, grid.Rows[0].Cells.Cast<System.Windows.Forms.DataGridViewCell>().Select(c => c.Value));
+                Assert.Equal(new object[] { pipe, "40.000", "10.200", "10.000", "11.5", "11.3", "0.200", "200.000", "1.135", "FALL" }, Ui.Rows(w)[0]);
                 grid.Rows[0].Cells[5].Value = "11,3";
                 var said = Ui.Answering(() => Ui.Click(w, "Calculate"));
                 Assert.Equal(new[] { "Enter a finite decimal number using a decimal point." }, said);
@@ -40,9 +40,8 @@ namespace RenraRel.Tests
             {
                 w.Show(); Drawing.Answer(doc, "ALL", "50,60");
                 Ui.Click(w, "Select points");
-                var grid = Ui.Find<System.Windows.Forms.DataGridView>(w);
                 Assert.Equal(new[] { "A1 0 " + ids[0] + " 1.000 5.000 1.500 DUPLICATE", "a1 0 " + ids[1] + " 2.000 5.000 1.500 DUPLICATE", ids[2] + " 0 " + ids[2] + " 7.000 8.000 9.000 Yes" },
-                    grid.Rows.Cast<System.Windows.Forms.DataGridViewRow>().Select(r => string.Join(" ", r.Cells.Cast<System.Windows.Forms.DataGridViewCell>().Select(c => c.Value))));
+                    Ui.Rows(w).Select(r => string.Join(" ", r)));
                 Ui.Click(w, "Insert table");
                 var table = Drawing.Entities(doc, "IC-SCHEDULES").OfType<Table>().Single();
                 Assert.Equal(new[] { "ASSET REGISTER | metres", "ID", "a1" }, new[] { table.Cells[0, 0].TextString, table.Cells[1, 0].TextString, table.Cells[3, 0].TextString });

@@ -53,6 +53,8 @@ namespace RenraRel.Tests
     {
         public static IEnumerable<Control> All(Control root) => root.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c)));
         public static T Find<T>(Control root, Func<T, bool> match = null) where T : Control => All(root).OfType<T>().FirstOrDefault(c => match == null || match(c)) ?? throw new InvalidOperationException("No " + typeof(T).Name + " found.");
+        /// <summary>The cell values of the window's grid, row by row.</summary>
+        public static object[][] Rows(Control root) => Find<DataGridView>(root).Rows.Cast<DataGridViewRow>().Select(r => r.Cells.Cast<DataGridViewCell>().Select(c => c.Value).ToArray()).ToArray();
         /// <summary>Clicks the enabled button with this text, wherever it sits (a hidden tab page included).</summary>
         public static void Click(Control root, string text)
         {

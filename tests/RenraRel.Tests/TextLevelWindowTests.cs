@@ -13,7 +13,7 @@ namespace RenraRel.Tests
         static Line Line(double y) => new Line(new Point3d(0, y, 0), new Point3d(20, y, 0));
         static DBText Label(double y, string text, double rotation = 0) => new DBText { Position = new Point3d(5, y, 0), TextString = text, Rotation = rotation };
         static CheckBox Reviewed(Form w) => Ui.Find<CheckBox>(w, c => c.Text == "I reviewed the assignments");
-        static object[] Row(Form w, int i) => Ui.Find<DataGridView>(w).Rows[i].Cells.Cast<DataGridViewCell>().Select(c => c.Value).ToArray();
+        static object[] Row(Form w, int i) => Ui.Rows(w)[i];
         static System.Collections.Generic.List<string> Create(Form w) => Ui.Answering(() => Ui.Click(w, "Replace with elevated lines"));
 
         [Fact]
