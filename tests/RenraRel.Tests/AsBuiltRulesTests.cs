@@ -187,6 +187,12 @@ namespace RenraRel.Tests
                 Assert.True(open);
                 Assert.Equal(new[] { "W1 1000,1000 1010,1000", "W2 1010,1000 1010,1010" }, p.Job.Walls.Select(w => w.Id + " " + w.AE + "," + w.AN + " " + w.BE + "," + w.BN));
                 Assert.Equal(new[] { "W1:A", "W1:B", "W2:A", "W2:B" }, p.Job.Design.Select(d => d.Id));
+                // Walls can come from a DXF file too: the wall lines ticked in its review replace them.
+                var file = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "walls.dxf"); System.IO.File.WriteAllText(file, PublicCallsTests.Dxf.Replace('|', '\n'));
+                Ui.When<Form>(d => { Ui.All(d).OfType<ComboBox>().First(c => c.Text == "").Text = file; Ui.Click(d, "Open"); });
+                Ui.When<WallDxfDialog>(d => { Ui.All(d).OfType<ComboBox>().Last().SelectedItem = "WALLS"; Ui.Click(d, "Tick this layer"); Ui.Click(d, "Import ticked wall lines"); });
+                Ui.Click(p, "Import wall DXF…");
+                Assert.Equal(new[] { "W001-1A 1,2 4,2" }, p.Job.Walls.Select(w => w.Id + " " + w.AE + "," + w.AN + " " + w.BE + "," + w.BN));
             });
         }
 

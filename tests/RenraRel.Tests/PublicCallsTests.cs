@@ -86,7 +86,7 @@ namespace RenraRel.Tests
         }
 
         // Millimetre header; a LINE, a closed 3-vertex LWPOLYLINE, a bulged LWPOLYLINE and a paper-space LINE.
-        const string Dxf = "0|SECTION|2|HEADER|9|$INSUNITS|70|4|0|ENDSEC|0|SECTION|2|ENTITIES|0|LINE|5|1A|8|WALLS|10|1000|20|2000|11|4000.4|21|2000"
+        internal const string Dxf = "0|SECTION|2|HEADER|9|$INSUNITS|70|4|0|ENDSEC|0|SECTION|2|ENTITIES|0|LINE|5|1A|8|WALLS|10|1000|20|2000|11|4000.4|21|2000"
             + "|0|LWPOLYLINE|5|2B|8|CORE|70|1|10|0|20|0|10|3000|20|0|10|0|20|1234.5678|0|LWPOLYLINE|5|3C|8|WALLS|10|0|20|0|42|0.5|10|1000|20|0"
             + "|0|LINE|5|4D|67|1|10|0|20|0|11|1|21|1|0|ENDSEC|0|EOF";
 
