@@ -186,7 +186,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         List<ObjectId> entities = new List<ObjectId>();
         public ObjectId AppendEntity(Entity entity) { Touch(); var id = Db.Add(entity, ObjectId); entities.Add(id); return id; }
         internal override void Forget(ObjectId child) => entities.Remove(child);
-        public IEnumerator GetEnumerator() => entities.GetEnumerator();
+        public IEnumerator GetEnumerator() => entities.Where(id => !id.IsErased).GetEnumerator();
     }
 
     public sealed class Database

@@ -22,6 +22,10 @@ namespace RenraRel.Tests
                 grid.Rows[0].Cells[4].Value = "11.5"; grid.Rows[0].Cells[5].Value = "11.3";
                 Ui.Click(w, "Calculate");
                 Assert.Equal(new object[] { pipe, "40.000", "10.200", "10.000", "11.5", "11.3", "0.200", "200.000", "1.135", "FALL" }, Ui.Rows(w)[0]);
+                grid.Rows[0].Cells[5].Value = "11.25"; Drawing.Answer(doc, "50,60");
+                Ui.Click(w, "Insert table");
+                var table = Drawing.Entities(doc, "IC-SCHEDULES").OfType<Table>().Single();
+                Assert.Equal(new[] { "11.250", "1.085" }, new[] { table.Cells[2, 5].TextString, table.Cells[2, 8].TextString });
                 grid.Rows[0].Cells[5].Value = "11,3";
                 var said = Ui.Answering(() => Ui.Click(w, "Calculate"));
                 Assert.Equal(new[] { "Enter a finite decimal number using a decimal point." }, said);

@@ -43,7 +43,7 @@ namespace RenraRel.Tests
         public static List<Entity> Entities(Document doc, string layer = null)
         {
             using (var tr = doc.TransactionManager.StartTransaction())
-                return ((BlockTableRecord)tr.GetObject(doc.Database.CurrentSpaceId, OpenMode.ForRead)).Cast<ObjectId>().Where(id => !id.IsErased)
+                return ((BlockTableRecord)tr.GetObject(doc.Database.CurrentSpaceId, OpenMode.ForRead)).Cast<ObjectId>()
                     .Select(id => (Entity)tr.GetObject(id, OpenMode.ForRead)).Where(e => layer == null || e.Layer == layer).ToList();
         }
     }

@@ -14,14 +14,14 @@ namespace RenraRel.Workspace {
    this.drainage=drainage;
    if(drainage){bore=Input("Bore (mm)","150");wall=Input("Wall thickness (mm)","15");Columns("Pipe","Length (m)","Start IL (m)","End IL (m)","Start cover (m)","End cover (m)","Fall (m)","Gradient (1 in)","Min cover (m)","Status");for(int c=0;c<Grid.Columns.Count;c++)Grid.Columns[c].ReadOnly=c!=4&&c!=5;Button("Select pipes",Pipes,false);Button("Calculate",Calculate,true);}
    else{Columns("ID","Layer","Handle","Easting (m)","Northing (m)","Level (m)","Unique");Grid.ReadOnly=true;Button("Select points",Assets,true);}
-   Button("Insert table",()=>Report(drainage?"DRAINAGE SCHEDULE | metres":"ASSET REGISTER | metres",Grid.Columns.Cast<DataGridViewColumn>().Select(c=>c.HeaderText).ToArray(),rows),false);
+   Button("Insert table",()=>{if(drainage)Calculate();Report(drainage?"DRAINAGE SCHEDULE | metres":"ASSET REGISTER | metres",Grid.Columns.Cast<DataGridViewColumn>().Select(c=>c.HeaderText).ToArray(),rows);},false);
   }
   /// <summary>
   /// Plan length comes from the sampled route; the levels are the Z of its first and last points.
   /// </summary>
-  void Pipes(){var ids=Cad.Select(Doc,Handle,"Select pipe runs (lines / polylines at invert level): ","LINE,LWPOLYLINE,POLYLINE,ARC",false);if(ids==null)return;rows=new List<string[]>();Grid.Rows.Clear();
-   using(var tr=Doc.TransactionManager.StartTransaction())foreach(var id in ids){var e=(Entity)tr.GetObject(id,OpenMode.ForRead);var r=Cad.ReadRoute(e,tr);Grid.Rows.Add(e.Handle.ToString(),Geometry.M(r.Length),Geometry.M(r.Points[0].Z),Geometry.M(r.Points.Last().Z),"","","","","","");}
-   Status.Text=Grid.Rows.Count+" pipes selected. Enter cover levels where known, then Calculate.";}
+  void Pipes(){var ids=Cad.Select(Doc,Handle,"Select pipe runs (lines / polylines at invert level): ","LINE,LWPOLYLINE,POLYLINE,ARC",false);if(ids==null)return;rows=new List<string[]>();Grid.Rows.Clear();Plan.Points=new List<WPoint>();
+   using(var tr=Doc.TransactionManager.StartTransaction())foreach(var id in ids){var e=(Entity)tr.GetObject(id,OpenMode.ForRead);var r=Cad.ReadRoute(e,tr);Plan.Points.AddRange(r.Points);Grid.Rows.Add(e.Handle.ToString(),Geometry.M(r.Length),Geometry.M(r.Points[0].Z),Geometry.M(r.Points.Last().Z),"","","","","","");}
+   Plan.Invalidate();Status.Text=Grid.Rows.Count+" pipes selected. Enter cover levels where known, then Calculate.";}
   /// <summary>
   /// Every row is read again from the grid, so typed cover levels count. A blank cover is null.
   /// </summary>

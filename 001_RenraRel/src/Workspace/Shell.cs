@@ -106,7 +106,7 @@ public class ToolWindow: Form
     /// The default size is shrunk to fit the working area of the screen under the cursor.
     /// </summary>
     public ToolWindow(Document doc,string title,string guide){Doc=doc;Text="IC Tools | "+title;BackColor=Skin.Bg;ForeColor=Skin.Ink;Font=new Font("Segoe UI",10f);AutoScaleMode=AutoScaleMode.Dpi;StartPosition=FormStartPosition.CenterParent;Size=new Size(1120,760);MinimumSize=new Size(760,480);var work=Screen.FromPoint(Cursor.Position).WorkingArea;Size=new Size(System.Math.Min(Width,work.Width-40),System.Math.Min(Height,work.Height-50));Padding=new Padding(16);
-        var heading=new Label{Text=title,Font=new Font("Segoe UI",21f,FontStyle.Bold),Dock=DockStyle.Top,Height=48};
+        var heading=new Label{Text=title,UseMnemonic=false,Font=new Font("Segoe UI",21f,FontStyle.Bold),Dock=DockStyle.Top,Height=48};
         var intro=new Label{Text=guide+"  Drawing coordinates are metres, irrespective of INSUNITS.",Dock=DockStyle.Top,Height=60,ForeColor=Skin.Muted};
         Options.Dock=DockStyle.Top;Options.Height=90;Options.AutoScroll=true;
         Actions.Dock=DockStyle.Bottom;Actions.Height=96;Actions.AutoScroll=true;

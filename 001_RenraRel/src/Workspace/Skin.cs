@@ -7,7 +7,7 @@ namespace RenraRel.Workspace {
  /// Line the border colour of its buttons.
  /// </summary>
  public static class Skin { public static readonly Color Bg=Color.FromArgb(10,29,43),Panel=Color.FromArgb(20,46,60),Ink=Color.FromArgb(235,243,245),Muted=Color.FromArgb(160,184,197),Teal=Color.FromArgb(65,210,198),Line=Color.FromArgb(48,80,96); }
- public class DesktopButton:Button { public DesktopButton(){FlatStyle=FlatStyle.Flat;BackColor=Skin.Panel;ForeColor=Skin.Ink;FlatAppearance.BorderColor=Skin.Line;Cursor=Cursors.Hand;} }
+ public class DesktopButton:Button { public DesktopButton(){UseMnemonic=false;FlatStyle=FlatStyle.Flat;BackColor=Skin.Panel;ForeColor=Skin.Ink;FlatAppearance.BorderColor=Skin.Line;Cursor=Cursors.Hand;} }
  public class DesktopChoice:ComboBox { public DesktopChoice(){FlatStyle=FlatStyle.Flat;BackColor=Skin.Panel;ForeColor=Skin.Ink;} }
  public class DesktopTabs:TabControl { public DesktopTabs(){BackColor=Skin.Bg;ForeColor=Skin.Ink;} }
  public static class Theme {
