@@ -94,23 +94,25 @@ namespace RenraRel.Tests
         [Fact]
         public void WallSegmentsAndSuggestionsLeaveTiesAndOverhangsUnassigned()
         {
-            var j = Job(2, 5, new SurveyPoint[0], P("a", 3, 0.004), P("b", 10.006, 5), P("c", 12, -0.002), P("d", 9, 1));
+            var j = Job(2, 5, new SurveyPoint[0], P("a", 3, 0.004), P("b", 10.006, 5), P("c", 12, -0.002), P("d", 9, 1), P("e", 5, 2));
             j.Walls.Add(new WallSegment { Id = "W1", AE = 0, AN = 0, BE = 10, BN = 0 });
             j.Walls.Add(new WallSegment { Id = "W2", AE = 10, AN = 0, BE = 10, BN = 10 });
-            // c lies past both walls' ends; d is 1 m from both walls.
+            // c lies past both walls' ends; d is 1 m from both walls; e is 2 m from W1, beyond the 500 mm
+            // search radius.
             SiteChecks.SuggestWalls(j);
-            Assert.Equal("a=W1;b=W2;c=;d=", Map(j.WallMatches));
+            Assert.Equal("a=W1;b=W2;c=;d=;e=", Map(j.WallMatches));
             Assert.False(j.Confirmed);
             j.WallMatches["c"] = "W1"; j.Confirmed = true;
             var r = CheckEngine.Calculate(j);
-            Assert.Equal(new[] { "W1|a|0|W1: left looking A to B", "W2|b|1|W2: right looking A to B", "W1|c|2|Beyond endpoints of W1; no extrapolated acceptance", "Wall|d|2|No wall assigned; review the plan and assign a wall" }, Rows(r));
+            Assert.Equal(new[] { "W1|a|0|W1: left looking A to B", "W2|b|1|W2: right looking A to B", "W1|c|2|Beyond endpoints of W1; no extrapolated acceptance", "Wall|d|2|No wall assigned; review the plan and assign a wall", "Wall|e|2|No wall assigned; review the plan and assign a wall" }, Rows(r));
             Assert.Equal(3, r.Rows[0].Chainage.Value, 9); Assert.Equal(4, r.Rows[0].OffsetMm.Value, 9); Assert.Equal(-6, r.Rows[1].OffsetMm.Value, 9);
-            Assert.Equal(new[] { 1, 1, 2 }, Counts(r));
+            Assert.Equal(new[] { 1, 1, 3 }, Counts(r));
             j.WallMatches["d"] = "W9";
             Assert.Equal("Assigned wall is missing: W9", Refused(() => CheckEngine.Calculate(j)));
 
-            // X is equidistant from both centres; Z and W both claim P2, so only Y→P1 is suggested.
-            var bolts = Job(0, 10, new[] { P("P1", 0, 0), P("P2", 10, 0) }, P("X", 5, 1), P("Y", 0.01, 0), P("Z", 9.99, 0), P("W", 10.01, 0));
+            // X is equidistant from both centres; Z and W both claim P2; V is 3 m from P1, beyond the search
+            // radius, so only Y→P1 is suggested.
+            var bolts = Job(0, 10, new[] { P("P1", 0, 0), P("P2", 10, 0) }, P("X", 5, 1), P("Y", 0.01, 0), P("Z", 9.99, 0), P("W", 10.01, 0), P("V", -3, 0));
             SiteChecks.SuggestBolts(bolts);
             Assert.Equal("P1=Y;P2=", Map(bolts.Matches));
             Assert.False(bolts.Confirmed);
@@ -125,6 +127,7 @@ namespace RenraRel.Tests
             Assert.Equal(new[] { "Datum|A|0|High relative to datum", "Datum|B|1|Low relative to datum", "Datum|C|2|Survey point has no height", "Datum|D|0|On datum" }, Rows(r));
             Assert.Equal(new[] { 2, 1, 1 }, Counts(r));
             Assert.Equal(4, r.Rows[0].LevelMm.Value, 9); Assert.Equal("10.000 m", r.Rows[0].ReferenceGeometry);
+            Assert.EndsWith("\"10.000 m\",\"Fixed design datum\"", CheckEngine.Csv(j, r).TrimEnd());
             j.Survey.Clear();
             Assert.Equal("Select survey points first.", Refused(() => CheckEngine.Calculate(j)));
         }

@@ -47,8 +47,9 @@ namespace RenraRel.AsBuilt {
    var used=new Dictionary<string,List<SurveyPoint>>(StringComparer.OrdinalIgnoreCase);
    foreach(SurveyPoint s in j.Survey) {
     var c=j.Design.Select(d=>new {P=d,D=Distance(d,s)}).OrderBy(a=>a.D).ToList();
-    // A near tie between the two closest design points leaves the survey point unmatched.
-    if(c.Count==0) continue; if(c.Count>1&&Math.Abs(c[1].D-c[0].D)<1e-6) continue;
+    // A near tie between the two closest design points, or no design point within the search
+    // radius, leaves the survey point unmatched.
+    if(c.Count==0||c[0].D>j.SearchMm) continue; if(c.Count>1&&Math.Abs(c[1].D-c[0].D)<1e-6) continue;
     string k=c[0].P.Id; if(!used.ContainsKey(k)) used[k]=new List<SurveyPoint>(); used[k].Add(s);
    }
    // A design point claimed by two or more survey points stays empty; only one-to-one pairs are
@@ -67,9 +68,9 @@ namespace RenraRel.AsBuilt {
   public static void SuggestWalls(CheckJob j) {
    Validate(j); j.WallMatches.Clear();
    foreach(SurveyPoint p in j.Survey) {
-    // Only walls whose span covers the projected point qualify; a tie within 1e-6 mm assigns
-    // nothing.
-    var c=j.Walls.Where(w=>Along(w,p)>=-1e-8&&Along(w,p)<=w.Length+1e-8).Select(w=>new{W=w,D=Math.Abs(Offset(w,p))}).OrderBy(w=>w.D).ToList();
+    // Only walls whose span covers the projected point and whose offset is within the search
+    // radius qualify; a tie within 1e-6 mm assigns nothing.
+    var c=j.Walls.Where(w=>Along(w,p)>=-1e-8&&Along(w,p)<=w.Length+1e-8&&Math.Abs(Offset(w,p))<=j.SearchMm).Select(w=>new{W=w,D=Math.Abs(Offset(w,p))}).OrderBy(w=>w.D).ToList();
     j.WallMatches[p.Id]=c.Count>0&&!(c.Count>1&&Math.Abs(c[1].D-c[0].D)<=1e-6)?c[0].W.Id:"";
    }
    j.Confirmed=false;

@@ -126,7 +126,7 @@ namespace RenraRel.CadChecks {
         if (newScale == scale) return;
         // If the user declines, the combo is set back from the current scale. The loading flag
         // stops this from firing the handler again.
-        if ((job.Design.Count > 0 || job.Survey.Count > 0) && MessageBox.Show(this, "Changing units clears the selected points. Continue?", "Reset selections", MessageBoxButtons.YesNo) != DialogResult.Yes) { loading = true; units.SelectedIndex = scale == 1 ? 0 : 1; loading = false; return; }
+        if ((job.Design.Count > 0 || job.Survey.Count > 0 || job.Walls.Count > 0) && MessageBox.Show(this, "Changing units clears the selected points. Continue?", "Reset selections", MessageBoxButtons.YesNo) != DialogResult.Yes) { loading = true; units.SelectedIndex = scale == 1 ? 0 : 1; loading = false; return; }
         scale = newScale; StartFresh(job.Mode);
       };
       method.SelectedIndexChanged += delegate {

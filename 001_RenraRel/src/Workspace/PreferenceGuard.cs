@@ -56,8 +56,9 @@ namespace RenraRel.Workspace {
         /// <summary>
         /// Depth counts nested tool commands and scripts. Only the outermost one captures, so a
         /// script running an IC command saves the original values once.
+        /// Values still waiting to be restored are kept, not captured again.
         /// </summary>
-        void Begin(Document d,State s) { if(s.Depth++==0) s.Values=Capture(); }
+        void Begin(Document d,State s) { if(s.Depth++==0&&s.Values==null) s.Values=Capture(); }
         void Start(object sender,CommandEventArgs e) { try { StartCore(sender,e); } catch(Exception ex) { Log(ex); } }
         void StartCore(object sender,CommandEventArgs e) { Document d=sender as Document; State s; if(d!=null&&e!=null&&IsTool(e.GlobalCommandName)&&states.TryGetValue(d,out s)) Begin(d,s); }
         void End(object sender,CommandEventArgs e) { try { EndCore(sender,e); } catch(Exception ex) { Log(ex); } }

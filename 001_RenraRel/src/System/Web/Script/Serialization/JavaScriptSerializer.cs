@@ -7,7 +7,7 @@ namespace System.Web.Script.Serialization
         public string Serialize(object value)
         {
             // Serializes by the runtime type, so members of a derived object are written too.
-            return System.Text.Json.JsonSerializer.Serialize(value, value.GetType(), Options);
+            return System.Text.Json.JsonSerializer.Serialize(value, value == null ? typeof(object) : value.GetType(), Options);
         }
         static System.Text.Json.JsonSerializerOptions Options = new System.Text.Json.JsonSerializerOptions
         {
