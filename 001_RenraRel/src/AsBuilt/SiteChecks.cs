@@ -70,7 +70,7 @@ namespace RenraRel.AsBuilt {
    foreach(SurveyPoint p in j.Survey) {
     // Only walls whose span covers the projected point and whose offset is within the search
     // radius qualify; a tie within 1e-6 mm assigns nothing.
-    var c=j.Walls.Where(w=>Along(w,p)>=-1e-8&&Along(w,p)<=w.Length+1e-8&&Math.Abs(Offset(w,p))<=j.SearchMm).Select(w=>new{W=w,D=Math.Abs(Offset(w,p))}).OrderBy(w=>w.D).ToList();
+    var c=j.Walls.Where(w=>Along(w,p)>=-1e-8&&Along(w,p)<=w.Length+1e-8).Select(w=>new{W=w,D=Math.Abs(Offset(w,p))}).Where(w=>w.D<=j.SearchMm).OrderBy(w=>w.D).ToList();
     j.WallMatches[p.Id]=c.Count>0&&!(c.Count>1&&Math.Abs(c[1].D-c[0].D)<=1e-6)?c[0].W.Id:"";
    }
    j.Confirmed=false;

@@ -49,7 +49,8 @@ namespace RenraRel.CadChecks{public class CheckWindow:Form{readonly Document doc
   top.Controls.Add(nameLabel);top.Controls.Add(checkName);
   units.DropDownStyle=ComboBoxStyle.DropDownList;units.Items.AddRange(new object[]{"Drawing units: metres","Drawing units: millimetres"});units.Width=235;units.Margin=new Padding(10,12,4,4);
   // scale is metres per drawing unit (1 for metres, 0.001 for millimetres). Picked geometry was
-  // read at the old scale, so changing it resets the job but keeps the mode, level method, datum, id and name. If the
+  // read at the old scale, so changing it resets the job but keeps the mode, level method, datum,
+  // id and name. If the
   // user declines, the combo is put back under the loading guard so this handler doesn't run
   // again.
   units.SelectedIndexChanged+=(s,e)=>{if(loading)return;double next=units.SelectedIndex==1?.001:1;if(next==scale)return;if((editor.Job.Design.Count>0||editor.Job.Survey.Count>0||editor.Job.Walls.Count>0)&&MessageBox.Show(this,"Changing drawing units clears the selected geometry and results. Continue?","Reset inputs",MessageBoxButtons.YesNo,MessageBoxIcon.Warning)!=DialogResult.Yes){loading=true;units.SelectedIndex=scale==1?0:1;loading=false;return;}scale=next;int oldMode=editor.Job.Mode;CheckJob clean=new CheckJob(){Mode=oldMode,SurfaceMode=editor.Job.SurfaceMode,DesignDatum=editor.Job.DesignDatum,CheckId=activeId,CheckName=checkName.Text};editor.LoadJob(clean);editor.MarkDirty();};
