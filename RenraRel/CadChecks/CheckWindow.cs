@@ -23,7 +23,7 @@ namespace RenraRel.CadChecks{public class CheckWindow:Form{readonly Document doc
  /// <summary>
  /// Closing is cancelled if the user chooses Cancel or the save fails.
  /// </summary>
- public CheckWindow(Document document){doc=document;project=Store.Read(doc.Database);Text="IC Tools | As-built checks | AutoCAD";Width=1280;Height=900;MinimumSize=new Size(1000,720);StartPosition=FormStartPosition.CenterParent;BackColor=AsBuiltPanel.Bg;ForeColor=AsBuiltPanel.Ink;Font=new Font("Segoe UI",11F);home.Dock=checkHost.Dock=DockStyle.Fill;Controls.Add(home);Controls.Add(checkHost);BuildHome();BuildEditor();FormClosing+=(s,e)=>{if(!Leave(false))e.Cancel=true;};ShowHome();}
+ public CheckWindow(Document document){doc=document;project=Store.Read(doc.Database);Text="IC Tools | As-built checks | AutoCAD";Width=1280;Height=900;MinimumSize=new Size(1000,720);StartPosition=FormStartPosition.CenterParent;BackColor=AsBuiltPanel.Bg;ForeColor=AsBuiltPanel.Ink;Font=new Font("Segoe UI",11F);home.Dock=checkHost.Dock=DockStyle.Fill;Controls.Add(home);Controls.Add(checkHost);BuildHome();BuildEditor();FormClosing+=(s,e)=>{if(!CanLeave(false))e.Cancel=true;};ShowHome();}
  static Button B(string text,Action action,int width=210){return ReferenceReview.Button(text,action,width);}
  void BuildHome(){
   Label title=new Label{Text="As-built checks",Dock=DockStyle.Top,Height=65,Font=new Font("Segoe UI",25F,FontStyle.Bold),Padding=new Padding(15)};
@@ -43,7 +43,7 @@ namespace RenraRel.CadChecks{public class CheckWindow:Form{readonly Document doc
   editor.Header.Visible=false;editor.Mode.Visible=false;editor.OpenButton.Visible=false;editor.MetadataPanel.Visible=false;editor.SurfaceMethod.Parent.Visible=false;
   editor.SaveRequested=Save;editor.PickRequested=PickPoints;editor.PickWallsRequested=PickWalls;editor.PlaceRequested=Place;checkHost.Controls.Add(editor);
   FlowLayoutPanel top=new FlowLayoutPanel{Dock=DockStyle.Top,Height=65,AutoSize=true,Padding=new Padding(8)};
-  top.Controls.Add(B("All four checks",()=>{if(Leave(true)){editor.LoadJob(new CheckJob());ShowHome();}},175));
+  top.Controls.Add(B("All four checks",()=>{if(CanLeave(true)){editor.LoadJob(new CheckJob());ShowHome();}},175));
   Label nameLabel=new Label{Text="Check name",AutoSize=true,Margin=new Padding(10,15,2,0)};checkName.Width=260;checkName.BackColor=AsBuiltPanel.Card;checkName.ForeColor=AsBuiltPanel.Ink;checkName.Margin=new Padding(4,12,4,4);
   checkName.TextChanged+=(s,e)=>{if(!loading)editor.MarkDirty();};
   top.Controls.Add(nameLabel);top.Controls.Add(checkName);
@@ -81,7 +81,7 @@ namespace RenraRel.CadChecks{public class CheckWindow:Form{readonly Document doc
  /// Level checks (mode 1) start by comparing points; other modes use SurfaceMode 1. The default
  /// name counts saved checks, so with 3 saved the new one is numbered 4.
  /// </summary>
- public void Start(int mode){if(active&&!Leave(true))return;Open(new StoredCheck{Job=new CheckJob{Mode=mode,SurfaceMode=mode==1?0:1,CheckName=CheckEngine.Modes[mode]+" "+(project.Checks.Count+1),Drawing=Path.GetFileName(doc.Name)},MetresPerUnit=1});}
+ public void Start(int mode){if(active&&!CanLeave(true))return;Open(new StoredCheck{Job=new CheckJob{Mode=mode,SurfaceMode=mode==1?0:1,CheckName=CheckEngine.Modes[mode]+" "+(project.Checks.Count+1),Drawing=Path.GetFileName(doc.Name)},MetresPerUnit=1});}
  /// <summary>
  /// Suppress change handlers while filling the controls, so loading a check doesn't mark it dirty
  /// or trigger the unit-reset prompt. The JSON round trip gives the editor its own copy, so edits
@@ -101,7 +101,7 @@ namespace RenraRel.CadChecks{public class CheckWindow:Form{readonly Document doc
  /// When switching checks, the prompt shows whenever a check is active. When closing, it shows only
  /// if there are unsaved edits. A failed save shows its message and keeps the user on the check.
  /// </summary>
- bool Leave(bool changing){if(!active||(!changing&&!editor.IsDirty))return true;DialogResult answer=MessageBox.Show(this,changing?"Starting another check clears the current inputs, assignments and results.\n\nYes: save this check in the drawing first.\nNo: discard unsaved changes.\nCancel: stay here.":"Save this check in the drawing before closing?\nYes: save. No: discard unsaved changes. Cancel: stay here.","Save or reset check",MessageBoxButtons.YesNoCancel,MessageBoxIcon.Warning);if(answer==DialogResult.Cancel)return false;try{if(answer==DialogResult.Yes)Save();active=false;return true;}catch(System.Exception e){MessageBox.Show(this,e.Message);return false;}}
+ bool CanLeave(bool changing){if(!active||(!changing&&!editor.IsDirty))return true;DialogResult answer=MessageBox.Show(this,changing?"Starting another check clears the current inputs, assignments and results.\n\nYes: save this check in the drawing first.\nNo: discard unsaved changes.\nCancel: stay here.":"Save this check in the drawing before closing?\nYes: save. No: discard unsaved changes. Cancel: stay here.","Save or reset check",MessageBoxButtons.YesNoCancel,MessageBoxIcon.Warning);if(answer==DialogResult.Cancel)return false;try{if(answer==DialogResult.Yes)Save();active=false;return true;}catch(System.Exception e){MessageBox.Show(this,e.Message);return false;}}
  /// <summary>
  /// Survey points are paired automatically only once there is something to pair them with: design
  /// points or walls.

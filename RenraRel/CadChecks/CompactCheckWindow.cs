@@ -101,7 +101,7 @@ namespace RenraRel.CadChecks {
         // "(not assigned)" is stored as an empty string, and ShowPairs reads an empty match back
         // as not assigned.
         if (job.Mode == 2) job.WallMatches[left] = value == "(not assigned)" ? "" : value; else job.Matches[left] = value == "(not assigned)" ? "" : value;
-        Invalidate();
+        InvalidateResult();
       };
       // A combo cell raises DataError when its value is not among its items. The exception is
       // suppressed and only a status message is shown.
@@ -131,12 +131,12 @@ namespace RenraRel.CadChecks {
       };
       method.SelectedIndexChanged += delegate {
         if (loading) return;
-        // Maps the list index to SurfaceMode as 0→0, 1→3 (fixed datum), 2→1. Load uses the inverse
+        // Maps the list index to SurfaceMode as 0→0, 1→3 (fixed datum), 2→1. Open uses the inverse
         // of this mapping, so both must change together.
-        job.SurfaceMode = method.SelectedIndex == 0 ? 0 : method.SelectedIndex == 1 ? 3 : method.SelectedIndex == 2 ? 1 : 2; job.SurfaceReviewed = false; Invalidate(); RefreshMode();
+        job.SurfaceMode = method.SelectedIndex == 0 ? 0 : method.SelectedIndex == 1 ? 3 : method.SelectedIndex == 2 ? 1 : 2; job.SurfaceReviewed = false; InvalidateResult(); RefreshMode();
       };
-      foreach (var n in new[] { tolerance, datum, separation, height }) n.ValueChanged += delegate { if (!loading) Invalidate(); };
-      name.TextChanged += delegate { if (!loading) Invalidate(); };
+      foreach (var n in new[] { tolerance, datum, separation, height }) n.ValueChanged += delegate { if (!loading) InvalidateResult(); };
+      name.TextChanged += delegate { if (!loading) InvalidateResult(); };
       FormClosing += delegate(object sender, FormClosingEventArgs e) { if (!CanLeave(false)) e.Cancel = true; };
       StartFresh(0); Theme.Apply(this);
       // Shrinks the window to fit the working area of the screen under the cursor.
@@ -171,13 +171,13 @@ namespace RenraRel.CadChecks {
     /// Old results are hidden and the table disabled until the check is recalculated, so a table
     /// never shows stale figures.
     /// </summary>
-    void Invalidate() { result = null; dirty = true; table.Enabled = false; results.Visible = false; pairs.Visible = true; registerTitle.Text = "REVIEW POINT PAIRS"; status.Text = "Selections or settings changed. Review pairs, then Calculate + draw.\r\nExisting annotations will be replaced for this open check when recalculated."; }
+    void InvalidateResult() { result = null; dirty = true; table.Enabled = false; results.Visible = false; pairs.Visible = true; registerTitle.Text = "REVIEW POINT PAIRS"; status.Text = "Selections or settings changed. Review pairs, then Calculate + draw.\r\nExisting annotations will be replaced for this open check when recalculated."; }
     public void Start(int mode) { if (CanLeave(true)) StartFresh(mode); }
     /// <summary>
     /// A fresh check keeps the current units and takes the mode name as its check name.
     /// </summary>
-    void StartFresh(int mode) { Load(new StoredCheck { Job = new CheckJob { Mode = mode, SurfaceMode = 0, CheckName = CheckEngine.Modes[mode], Drawing = System.IO.Path.GetFileName(doc.Name) }, MetresPerUnit = scale }); }
-    public void Load(StoredCheck saved) {
+    void StartFresh(int mode) { Open(new StoredCheck { Job = new CheckJob { Mode = mode, SurfaceMode = 0, CheckName = CheckEngine.Modes[mode], Drawing = System.IO.Path.GetFileName(doc.Name) }, MetresPerUnit = scale }); }
+    public void Open(StoredCheck saved) {
       loading = true;
       try {
         // The serializer round trip makes a deep copy, so edits here never alter the StoredCheck
@@ -203,14 +203,14 @@ namespace RenraRel.CadChecks {
       status.Text = "HOW TO USE\r\n1 Select design and survey objects with the buttons.\r\n2 Review pairs and enter the project tolerance in mm.\r\n3 Calculate + draw adds arrows and labels to this DWG. Insert table is optional.";
     }
     void RefreshMode() {
-      bool pile = job.Mode == 1, fixedSurface = pile && job.SurfaceMode == 3;
-      methodRow.Visible = pile; datumRow.Visible = fixedSurface; separationRow.Visible = pile && job.SurfaceMode == 0;
+      bool levels = job.Mode == 1, fixedDatum = levels && job.SurfaceMode == 3;
+      methodRow.Visible = levels; datumRow.Visible = fixedDatum; separationRow.Visible = levels && job.SurfaceMode == 0;
       // With a fixed datum there is no design geometry to pick; the datum value is the design.
-      designPick.Enabled = designArea.Enabled = !fixedSurface;
+      designPick.Enabled = designArea.Enabled = !fixedDatum;
       designPick.Text = job.Mode == 2 ? "Pick wall line" : "Pick design"; designArea.Text = job.Mode == 2 ? "Wall area" : "Design area";
-      review.Text = pile && job.SurfaceMode > 0 && job.SurfaceMode < 3 ? "Review surface" : "Review pairs";
+      review.Text = levels && job.SurfaceMode > 0 && job.SurfaceMode < 3 ? "Review surface" : "Review pairs";
       selected.Text = "Design: " + (job.Mode == 2 ? job.Walls.Count : job.Design.Count) + "    Survey: " + job.Survey.Count + "\r\nPick adds to the set. Area replaces that set.";
-      guide.Text = "Green = within tolerance   |   Red = outside\r\nCoordinates: metres. Results: millimetres.\r\n" + (job.Mode == 2 ? "Select the design wall face. Straight LINE / polyline only." : fixedSurface ? "Survey Z minus the design datum: positive HIGH, negative LOW." : job.Mode == 0 ? "Nearest centres are suggested. Ties and competing points need review." : "Use the same level datum for design and survey.");
+      guide.Text = "Green = within tolerance   |   Red = outside\r\nCoordinates: metres. Results: millimetres.\r\n" + (job.Mode == 2 ? "Select the design wall face. Straight LINE / polyline only." : fixedDatum ? "Survey Z minus the design datum: positive HIGH, negative LOW." : job.Mode == 0 ? "Nearest centres are suggested. Ties and competing points need review." : "Use the same level datum for design and survey.");
       ShowPairs();
     }
     public void SetSelection(bool design, List<SurveyPoint> points, bool append) {
@@ -229,15 +229,15 @@ namespace RenraRel.CadChecks {
       if (design) { job.Design = next; job.SurfaceReviewed = false; job.ExcludedFaces.Clear(); } else job.Survey = next;
       Suggest();
     }
-    void Suggest() { if (job.Mode == 2) SiteChecks.SuggestWalls(job); else if (job.Design.Count > 0) SiteChecks.SuggestBolts(job); Invalidate(); RefreshMode(); }
+    void Suggest() { if (job.Mode == 2) SiteChecks.SuggestWalls(job); else if (job.Design.Count > 0) SiteChecks.SuggestBolts(job); InvalidateResult(); RefreshMode(); }
     void Pick(bool design, bool one) {
       // Hides the window while the user picks in the drawing.
       using (doc.Editor.StartUserInteraction(Handle)) {
         if (design && job.Mode == 2) {
-          var cut = doc.Editor.GetSelection(new PromptSelectionOptions { SingleOnly = one, SinglePickInSpace = one, MessageForAdding = "\nSelect design wall LINE / straight POLYLINE; Enter finishes area selection: " }, new SelectionFilter(new[] { new TypedValue(0, "LINE,LWPOLYLINE") }));
-          if (cut.Status != PromptStatus.OK) return;
+          var selection = doc.Editor.GetSelection(new PromptSelectionOptions { SingleOnly = one, SinglePickInSpace = one, MessageForAdding = "\nSelect design wall LINE / straight POLYLINE; Enter finishes area selection: " }, new SelectionFilter(new[] { new TypedValue(0, "LINE,LWPOLYLINE") }));
+          if (selection.Status != PromptStatus.OK) return;
           var walls = new List<WallSegment>();
-          using (Transaction t = doc.TransactionManager.StartTransaction()) foreach (var id in cut.Value.GetObjectIds()) walls.AddRange(CadGeometry.ReadWalls((Entity)t.GetObject(id, OpenMode.ForRead), scale));
+          using (Transaction t = doc.TransactionManager.StartTransaction()) foreach (var id in selection.Value.GetObjectIds()) walls.AddRange(CadGeometry.ReadWalls((Entity)t.GetObject(id, OpenMode.ForRead), scale));
           // A single pick merges by Id. An area selection replaces all walls. Design points are
           // cleared in wall mode.
           job.Walls = one ? job.Walls.Where(w => !walls.Any(n => n.Id == w.Id)).Concat(walls).ToList() : walls;
@@ -255,7 +255,7 @@ namespace RenraRel.CadChecks {
       if (job.Mode == 1 && job.SurfaceMode > 0 && job.SurfaceMode < 3) {
         Pull();
         using (var review = new ReferenceReview(job)) { Autodesk.AutoCAD.ApplicationServices.Application.ShowModalDialog(review); }
-        Invalidate();
+        InvalidateResult();
       } else ShowPairs();
     }
     void ShowPairs() {
@@ -327,7 +327,7 @@ namespace RenraRel.CadChecks {
       DrawingChecks db = Store.Read(doc.Database);
       // Saving again replaces the stored check with the same CheckId.
       db.Checks.RemoveAll(c => c.Job.CheckId == job.CheckId);
-      // Only live handles are stored, as hex strings that Load parses back in base 16. The job is
+      // Only live handles are stored, as hex strings that Open parses back in base 16. The job is
       // copied so later edits do not change the stored one.
       db.Checks.Add(new StoredCheck { Job = new JavaScriptSerializer().Deserialize<CheckJob>(new JavaScriptSerializer().Serialize(job)), MetresPerUnit = scale, AnnotationHandles = annotations.Where(id => id.IsValid && !id.IsErased).Select(id => id.Handle.ToString()).ToList() });
       Store.Write(doc.Database, db); dirty = false;
@@ -355,7 +355,7 @@ namespace RenraRel.CadChecks {
         // List positions match db.Checks, so SelectedIndex picks the stored check directly.
         foreach (StoredCheck c in db.Checks) list.Items.Add(c.Job.CheckName + " | " + CheckEngine.Modes[c.Job.Mode]);
         list.SelectedIndex = 0; dialog.Controls.Add(list); dialog.Controls.Add(open);
-        if (Autodesk.AutoCAD.ApplicationServices.Application.ShowModalDialog(dialog) == DialogResult.OK) Load(db.Checks[list.SelectedIndex]);
+        if (Autodesk.AutoCAD.ApplicationServices.Application.ShowModalDialog(dialog) == DialogResult.OK) Open(db.Checks[list.SelectedIndex]);
       }
     }
     public void MarkSaved() { dirty = false; }

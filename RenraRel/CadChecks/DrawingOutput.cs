@@ -143,22 +143,21 @@ public static class CadReportTable
         // The note column appears only for walls or when some row is not checked.
         var includeNote=job.Mode==CheckMode.Walls || result.Rows.Any(row=>row.Status==2);
         if(!includeNote){header=header.Take(header.Length-1).ToArray();width=width.Take(width.Length-1).ToArray();}
-        // Despite its name, this is the Result column index; columns 2 up to it hold right-aligned
-        // numbers.
-        var deviation=includeNote?header.Length-2:header.Length-1;
+        // The Result column index; columns 2 up to it hold right-aligned numbers.
+        var resultColumn=includeNote?header.Length-2:header.Length-1;
         // Row layout is title, summary, header, data, footer. With 5 result rows, lastContent is 8
         // and the table has 9 rows.
         int columns=header.Length, lastContent=result.Rows.Count+3;
         table.SetSize(lastContent+1,columns);table.SetRowHeight(h*2.6);
         for(int c=0;c<columns;c++)table.Columns[c].Width=width[c]*h;
-        for(int r=0;r<=lastContent;r++)for(int c=0;c<columns;c++)Paint(table.Cells[r,c],rFont,h,Ink,r>=3&&(r-3)%2==1?Pale:White,c>=2&&c<deviation?CellAlignment.MiddleRight:CellAlignment.MiddleLeft);
+        for(int r=0;r<=lastContent;r++)for(int c=0;c<columns;c++)Paint(table.Cells[r,c],rFont,h,Ink,r>=3&&(r-3)%2==1?Pale:White,c>=2&&c<resultColumn?CellAlignment.MiddleRight:CellAlignment.MiddleLeft);
         table.MergeCells(CellRange.Create(table,0,0,0,columns-1));table.MergeCells(CellRange.Create(table,1,0,1,columns-1));table.MergeCells(CellRange.Create(table,lastContent,0,lastContent,columns-1));
         var modeDescription=CheckEngine.Modes[job.Mode];
         table.Cells[0,0].TextString="AS-BUILT CHECK  |  "+modeDescription.ToUpperInvariant();Paint(table.Cells[0,0],bFont,h*1.4,White,Navy,CellAlignment.MiddleLeft);table.Rows[0].Height=h*3.4;
         var reportName=string.Equals(job.CheckName,modeDescription,StringComparison.OrdinalIgnoreCase)?"":Short(job.CheckName,70)+"  |  ";
         table.Cells[1,0].TextString=Safe(reportName)+"Tolerance: "+DrawingOutput.Mm(job.ToleranceMm)+" mm  |  "+result.Within+" PASS   "+result.Outside+" FAIL   "+result.Unchecked+" NOT CHECKED";
         Paint(table.Cells[1,0],rFont,h*.9,Ink,White,CellAlignment.MiddleLeft);table.Rows[1].Height=h*Math.Max(2.6,Math.Ceiling(table.Cells[1,0].TextString.Length*.55/width.Sum())*1.2+1.1);
-        for(int c=0;c<columns;c++){table.Cells[2,c].TextString=header[c];Paint(table.Cells[2,c],bFont,h,Ink,Header,c>=2&&c<deviation?CellAlignment.MiddleRight:(c==deviation?CellAlignment.MiddleCenter:CellAlignment.MiddleLeft));}table.Rows[2].Height=h*2.8;
+        for(int c=0;c<columns;c++){table.Cells[2,c].TextString=header[c];Paint(table.Cells[2,c],bFont,h,Ink,Header,c>=2&&c<resultColumn?CellAlignment.MiddleRight:(c==resultColumn?CellAlignment.MiddleCenter:CellAlignment.MiddleLeft));}table.Rows[2].Height=h*2.8;
         for(int r=0;r<result.Rows.Count;r++)
         {
             var row=result.Rows[r];string verdict=row.Status==0?"PASS":row.Status==1?"FAIL":"NOT CHECKED";
@@ -169,7 +168,7 @@ public static class CadReportTable
             // The line estimate is chars*0.65/(width-1.5). A 40-character note in width 26 gives 2
             // lines, so the row is 3.7h high.
             for(int c=0;c<columns;c++){table.Cells[r+3,c].TextString=Safe(values[c]);lines=Math.Max(lines,(int)Math.Ceiling((values[c]??"").Length*.65/(width[c]-1.5)));}table.Rows[r+3].Height=h*Math.Max(2.6,lines*1.3+1.1);
-            Paint(table.Cells[r+3,deviation],bFont,h,row.Status==0?C(24,100,61):row.Status==1?C(164,37,46):C(133,91,14),row.Status==0?C(229,242,232):row.Status==1?C(251,232,234):C(255,245,218),CellAlignment.MiddleCenter);
+            Paint(table.Cells[r+3,resultColumn],bFont,h,row.Status==0?C(24,100,61):row.Status==1?C(164,37,46):C(133,91,14),row.Status==0?C(229,242,232):row.Status==1?C(251,232,234):C(255,245,218),CellAlignment.MiddleCenter);
         }
         table.Cells[lastContent,0].TextString=levels?"Levels in metres (0.000). Differences in whole mm. Pass/fail uses unrounded differences.":"Horizontal 2D deviations in whole mm. Heights excluded. Pass/fail uses unrounded differences.";Paint(table.Cells[lastContent,0],rFont,h*.8,C(84,103,114),Pale,CellAlignment.MiddleLeft);table.Rows[lastContent].Height=h*2.4;
         return table;
