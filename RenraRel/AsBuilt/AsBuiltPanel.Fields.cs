@@ -11,7 +11,7 @@ namespace RenraRel.AsBuilt{partial class AsBuiltPanel{
  /// loading suppresses handler side effects during programmatic updates. dirty tracks unsaved
  /// changes for CanClose and Replace.
  /// </summary>
- Panel surfaceOptions;Button dxfButton,importButton,manualButton,referenceButton,suggestButton;public ComboBox SurfaceMethod=new ComboBox();public NumericUpDown SearchRadius=new NumericUpDown();public ReferencePlan ResultPlan=new ReferencePlan(),SetupPlan=new ReferencePlan();Label hint,counts,overview,selection,matchHint;Panel wallControls;public ComboBox Mode=new ComboBox(),WallA=new ComboBox(),WallB=new ComboBox();public NumericUpDown Tolerance=new NumericUpDown(),PositionLimit=new NumericUpDown();public CheckBox Confirm=new FieldCheck();public TextBox[] Meta=new TextBox[5];Button csv,pdf,xlsx;bool loading,dirty;
+ Panel surfaceOptions;Button dxfButton,importButton,manualButton,referenceButton,suggestButton;public ComboBox SurfaceMethod=new ComboBox();public NumericUpDown SearchRadius=new NumericUpDown();public ReferencePlan ResultPlan=new ReferencePlan(),SetupPlan=new ReferencePlan();Label hint,counts,overview,selection,matchHint;Panel wallControls;public ComboBox Mode=new ComboBox(),WallA=new ComboBox(),WallB=new ComboBox();public NumericUpDown Tolerance=new NumericUpDown(),PositionLimit=new NumericUpDown();public CheckBox Confirm=new FieldCheck();public TextBox[] Meta=new TextBox[5];Button csv,pdf,placeButton;bool loading,dirty;
  /// <summary>
  /// Every column is made not sortable. This keeps grid row indices aligned with the lists they are
  /// filled from, which result selection depends on.

@@ -29,8 +29,8 @@ namespace RenraRel.AsBuilt
             if (art != null)
             {
                 // The artwork is right-aligned and capped at 520 px or 45% of the width.
-                float hit = Math.Min(520f, Width * 0.45f);
-                g.DrawImage(art, Width - hit, 0, hit, Height);
+                float artWidth = Math.Min(520f, Width * 0.45f);
+                g.DrawImage(art, Width - artWidth, 0, artWidth, Height);
             }
             using (Font tf = new Font("Segoe UI", 25, FontStyle.Bold))
             using (SolidBrush b = new SolidBrush(AsBuiltPanel.Ink))
