@@ -1,12 +1,12 @@
 using Autodesk.AutoCAD.ApplicationServices; using Autodesk.AutoCAD.Runtime; using System; using System.Drawing; using System.Windows.Forms; using System.Linq; using System.Collections.Generic; using System.Globalization;
-using AcApp=Autodesk.AutoCAD.ApplicationServices.Application; using VdAcApp=Autodesk.AutoCAD.ApplicationServices.Core.Application; using Exception=System.Exception;
+using AcApp=Autodesk.AutoCAD.ApplicationServices.Application; using CoreApp=Autodesk.AutoCAD.ApplicationServices.Core.Application; using Exception=System.Exception;
 namespace RenraRel.Workspace {
 /// <summary>
 /// Called from the scripting language as (ic-managed-form text), where text is one form
 /// description. Any failure is reported on the command line and returns null, which the caller sees
 /// as nil.
 /// </summary>
-public class LegacyForms { [LispFunction("ic-managed-form")] public string Show(Autodesk.AutoCAD.DatabaseServices.ResultBuffer args){ try{var model=SExpression.List(SExpression.Parse(Convert.ToString(args.AsArray()[0].Value)!));using(var form=new LegacyWindow(model)){AcApp.ShowModalDialog(form);return form.Response;}}catch(Exception ex){VdAcApp.DocumentManager.MdiActiveDocument.Editor.WriteMessage("\nIC Tools window: "+ex.Message);return null;} }}
+public class LegacyForms { [LispFunction("ic-managed-form")] public string Show(Autodesk.AutoCAD.DatabaseServices.ResultBuffer args){ try{var model=SExpression.List(SExpression.Parse(Convert.ToString(args.AsArray()[0].Value)!));using(var form=new LegacyWindow(model)){AcApp.ShowModalDialog(form);return form.Response;}}catch(Exception ex){CoreApp.DocumentManager.MdiActiveDocument.Editor.WriteMessage("\nIC Tools window: "+ex.Message);return null;} }}
 public class LegacyWindow : Form {
  /// <summary>
  /// Response stays "(nil nil nil)" unless an action succeeds, so Close or Esc returns it.
@@ -27,14 +27,14 @@ public class LegacyWindow : Form {
   // Field slots: 0 name, 1 label, 2 kind, 3 value, 4 keyword choices, 5 help text, 6 group. A
   // heading is added whenever the group differs from the previous field's, so fields of one group
   // must be adjacent. An empty group gets no heading.
-  foreach(object o in fields){List<object> f=SExpression.List(o);string name=SExpression.Text(f[0]),label=SExpression.Text(f[1]),Kind=SExpression.Text(f[2]).ToUpperInvariant(),group=SExpression.Text(f[6]);if(last!=group){last=group;form.Controls.Add(new Label{Text=last.ToUpperInvariant(),ForeColor=Skin.Teal,Height=30,Width=460,Padding=new Padding(0,7,0,0)});}
+  foreach(object o in fields){List<object> f=SExpression.List(o);string name=SExpression.Text(f[0]),label=SExpression.Text(f[1]),kind=SExpression.Text(f[2]).ToUpperInvariant(),group=SExpression.Text(f[6]);if(last!=group){last=group;form.Controls.Add(new Label{Text=last.ToUpperInvariant(),ForeColor=Skin.Teal,Height=30,Width=460,Padding=new Padding(0,7,0,0)});}
    // A missing colour defaults to 256. A yes/no field is ticked unless its value is nil or false.
    // A keyword index outside the choices falls back to the first. Real values show no decimals
    // when the label mentions mm and three otherwise, so 12.3456 shows as "12" or "12.346".
-   var row=new Panel{Width=470,Height=76,Margin=new Padding(0,2,8,2)};row.Controls.Add(new Label{Text=label,Location=new Point(0,2),Size=new Size(222,30)});Control input; if(Kind=="COLOR") input=new ColourButton{Index=Convert.ToInt32(f[3]??256)}; else if(Kind=="YN") input=new CheckBox{Checked=f[3]!=null&&(!(f[3] is bool)||(bool)f[3]),AutoSize=true,Text="Enabled"}; else if(Kind=="KW"){var c=new DesktopChoice{DropDownStyle=ComboBoxStyle.DropDownList};foreach(object it in SExpression.List(f[4]))c.Items.Add(SExpression.Text(it));int sel=(int)Convert.ToDouble(f[3]??0);c.SelectedIndex=sel>=0&&sel<c.Items.Count?sel:0;input=c;} else input=new TextBox{Text=SExpression.Text(f[3]),BackColor=Skin.Panel,ForeColor=Skin.Ink}; if(Kind=="REAL"&&f[3] is double) input.Text=((double)f[3]).ToString(label.IndexOf("mm",StringComparison.OrdinalIgnoreCase)>=0?"0":"0.000",CultureInfo.InvariantCulture);
+   var row=new Panel{Width=470,Height=76,Margin=new Padding(0,2,8,2)};row.Controls.Add(new Label{Text=label,Location=new Point(0,2),Size=new Size(222,30)});Control input; if(kind=="COLOR") input=new ColourButton{Index=Convert.ToInt32(f[3]??256)}; else if(kind=="YN") input=new CheckBox{Checked=f[3]!=null&&(!(f[3] is bool)||(bool)f[3]),AutoSize=true,Text="Enabled"}; else if(kind=="KW"){var c=new DesktopChoice{DropDownStyle=ComboBoxStyle.DropDownList};foreach(object it in SExpression.List(f[4]))c.Items.Add(SExpression.Text(it));int sel=(int)Convert.ToDouble(f[3]??0);c.SelectedIndex=sel>=0&&sel<c.Items.Count?sel:0;input=c;} else input=new TextBox{Text=SExpression.Text(f[3]),BackColor=Skin.Panel,ForeColor=Skin.Ink}; if(kind=="REAL"&&f[3] is double) input.Text=((double)f[3]).ToString(label.IndexOf("mm",StringComparison.OrdinalIgnoreCase)>=0?"0":"0.000",CultureInfo.InvariantCulture);
    // initial keeps the shown text so Submit can spot an untouched number and return its
    // full-precision value instead of the rounded display.
-   initial[name]=input.Text;input.Location=new Point(228,0);input.Width=230;row.Controls.Add(input);inputs[name]=input;row.Controls.Add(new Label{Text=Kind=="COLOR"?"Click the swatch to choose a colour.":SExpression.Text(f[5]),ForeColor=Skin.Muted,Location=new Point(0,34),Size=new Size(458,40)});form.Controls.Add(row);
+   initial[name]=input.Text;input.Location=new Point(228,0);input.Width=230;row.Controls.Add(input);inputs[name]=input;row.Controls.Add(new Label{Text=kind=="COLOR"?"Click the swatch to choose a colour.":SExpression.Text(f[5]),ForeColor=Skin.Muted,Location=new Point(0,34),Size=new Size(458,40)});form.Controls.Add(row);
   }
   // index copies n so each click handler keeps its own action number. Actions styled MAIN get the
   // highlighted background.

@@ -69,8 +69,8 @@ namespace RenraRel.Workspace
                 // Keeps labels whose direction is within 30° of the tangent either way, since text
                 // may read in either direction. At 20° the value is 0.94 and the label is kept; at
                 // 40° it is 0.77 and the label is dropped.
-                double line = Math.Abs((d.X * Math.Cos(t.Rotation) + d.Y * Math.Sin(t.Rotation)) / len);
-                if (line < Math.Cos(Math.PI / 6)) continue; // not aligned along the line
+                double alignment = Math.Abs((d.X * Math.Cos(t.Rotation) + d.Y * Math.Sin(t.Rotation)) / len);
+                if (alignment < Math.Cos(Math.PI / 6)) continue; // not aligned along the line
                 double footDist = Math.Abs((pt.X - closest.X) * d.Y - (pt.Y - closest.Y) * d.X) / len;
                 // The score is the perpendicular offset from the tangent, plus 5% of the plan gap
                 // to break ties between labels at the same offset.
