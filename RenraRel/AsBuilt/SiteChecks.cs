@@ -97,7 +97,7 @@ namespace RenraRel.AsBuilt {
       bool ambiguous=hits.Any(other=>Math.Abs(other.Face.Height(new Vertex(s.E+1,s.N,0))-other.Face.Height(new Vertex(s.E,s.N,0))-p)>1e-8 || Math.Abs(other.Face.Height(new Vertex(s.E,s.N+1,0))-other.Face.Height(new Vertex(s.E,s.N,0))-q)>1e-8);
       if(j.SurfaceMode==2&&ambiguous) State(row,2,"On a triangle edge with differing slopes; normal is ambiguous. Use vertical level check.");
       else if(j.SurfaceMode==2&&!Inside(face,pe,pn)) State(row,2,"Normal projection leaves the containing triangle; use vertical check or review adjacent face");
-      else {row.NormalMm=Inside(face,pe,pn)?vertical/m*1000:(double?)null; double value=j.SurfaceMode==2?row.NormalMm.Value:row.LevelMm.Value; State(row,Math.Abs(value)<=j.ToleranceMm+1e-7?0:1,(j.SurfaceMode==2?"Surface normal":"Vertical level")+": "+(value>0?"high":value<0?"low":"on design")+" / "+row.Reference);}}
+      else {row.NormalMm=Inside(face,pe,pn)?vertical/m*1000:null; double value=j.SurfaceMode==2?row.NormalMm.Value:row.LevelMm.Value; State(row,Math.Abs(value)<=j.ToleranceMm+1e-7?0:1,(j.SurfaceMode==2?"Surface normal":"Vertical level")+": "+(value>0?"high":value<0?"low":"on design")+" / "+row.Reference);}}
      r.Rows.Add(row);
     }
    } else {

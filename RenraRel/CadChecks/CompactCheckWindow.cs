@@ -217,7 +217,7 @@ namespace RenraRel.CadChecks {
       CheckEngine.ValidatePoints(points);
       // Coordinates are rounded to 3 decimals half away from zero: 10.12345 gives 10.123. A
       // missing H stays null.
-      var clean = points.Select(p => new SurveyPoint { Id = p.Id, E = Math.Round(p.E, 3, MidpointRounding.AwayFromZero), N = Math.Round(p.N, 3, MidpointRounding.AwayFromZero), H = p.H == null ? (double?)null : Math.Round(p.H.Value, 3, MidpointRounding.AwayFromZero), Code = p.Code }).ToList();
+      var clean = points.Select(p => new SurveyPoint { Id = p.Id, E = Math.Round(p.E, 3, MidpointRounding.AwayFromZero), N = Math.Round(p.N, 3, MidpointRounding.AwayFromZero), H = p.H == null ? null : Math.Round(p.H.Value, 3, MidpointRounding.AwayFromZero), Code = p.Code }).ToList();
       var existing = design ? job.Design : job.Survey;
       // Append replaces points with the same Id, ignoring case, and adds the new ones last.
       // Existing A, B plus picked b gives A, b.

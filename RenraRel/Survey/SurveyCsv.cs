@@ -22,7 +22,7 @@ namespace RenraRel.Survey {
             var pts = new List<SurveyPoint>(); int start = header?1:0;
             // An unselected column (negative index) reads as "", so a missing height becomes null.
             // Without an ID column, IDs run 1, 2, 3. Error row numbers count the header.
-            for (int r=start;r<rows.Count;r++) { var row=rows[r]; Func<int,string> get = c=> c<0?"":(c<row.Length?row[c].Trim():throw new ArgumentException("Missing selected column.")); try { string hs=get(height); pts.Add(new SurveyPoint{Id=id<0?(pts.Count+1).ToString():get(id),E=SiteTransform.Number(get(east)),N=SiteTransform.Number(get(north)),H=hs.Length==0?(double?)null:SiteTransform.Number(hs),Code=get(code)});}catch(Exception e){throw new ArgumentException("CSV row "+(r+1)+": "+e.Message);} }
+            for (int r=start;r<rows.Count;r++) { var row=rows[r]; Func<int,string> get = c=> c<0?"":(c<row.Length?row[c].Trim():throw new ArgumentException("Missing selected column.")); try { string hs=get(height); pts.Add(new SurveyPoint{Id=id<0?(pts.Count+1).ToString():get(id),E=SiteTransform.Number(get(east)),N=SiteTransform.Number(get(north)),H=hs.Length==0?null:SiteTransform.Number(hs),Code=get(code)});}catch(Exception e){throw new ArgumentException("CSV row "+(r+1)+": "+e.Message);} }
             Validate(pts); return pts; }
         public static void Validate(List<SurveyPoint> points) {
             if (points.Count > 10000) throw new ArgumentException("Maximum 10,000 points per list.");

@@ -53,7 +53,7 @@ namespace RenraRel.Workspace {
     var offsets=new List<double>(){0};if(sections.Checked){offsets.Clear();for(int i=0;-half+i*step<half;i++)offsets.Add(-half+i*step);offsets.Add(half);current=new List<WPoint>();}
     // Plot point: X is the offset or chainage, Y is the level, and Z is the chainage, which Draw
     // uses as the section key. A missing level closes the current run, so gaps are never bridged.
-    foreach(var off in offsets){var p=route.At(stake.Station,off);var z=faces.Count>0?SurfaceHeight(p):(double?)p.Z;rows.Add(new[]{Geometry.M(stake.Station),Geometry.M(off),Geometry.M(p.X),Geometry.M(p.Y),z.HasValue?Geometry.M(z.Value):"NOT CHECKED",faces.Count>0?"Terrain":"Route Z"});if(z.HasValue)current.Add(new WPoint(sections.Checked?off:stake.Station,z.Value,stake.Station));else{if(current.Count>0)plots.Add(current);current=new List<WPoint>();gaps++;}}
+    foreach(var off in offsets){var p=route.At(stake.Station,off);var z=faces.Count>0?SurfaceHeight(p):p.Z;rows.Add(new[]{Geometry.M(stake.Station),Geometry.M(off),Geometry.M(p.X),Geometry.M(p.Y),z.HasValue?Geometry.M(z.Value):"NOT CHECKED",faces.Count>0?"Terrain":"Route Z"});if(z.HasValue)current.Add(new WPoint(sections.Checked?off:stake.Station,z.Value,stake.Station));else{if(current.Count>0)plots.Add(current);current=new List<WPoint>();gaps++;}}
     // Each section is flushed here so no run spans two chainages.
     if(sections.Checked&&current.Count>0){plots.Add(current);current=new List<WPoint>();}
    }

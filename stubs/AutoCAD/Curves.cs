@@ -159,7 +159,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             for (int k = 0; k < n; k++)
             {
                 Point3d a = GetPoint3dAt(k), b = GetPoint3dAt((k + 1) % vertices.Count); double bulge = vertices[k].Bulge;
-                list.Add(Math.Abs(bulge) < 1e-12 || a.DistanceTo(b) < 1e-12 ? new StraightPiece(a, b, k, k + 1) : (Piece)ArcPiece.FromBulge(a, b, bulge, k, k + 1));
+                list.Add(Math.Abs(bulge) < 1e-12 || a.DistanceTo(b) < 1e-12 ? new StraightPiece(a, b, k, k + 1) : ArcPiece.FromBulge(a, b, bulge, k, k + 1));
             }
             return list;
         }
