@@ -61,7 +61,7 @@ namespace RenraRel.AsBuilt
             if (Row == null || Job == null)
             { TextAt(g, "Select a checked point to see its deviation.", 20, 25, AsBuiltPanel.Muted); return; }
             // Colour follows status: teal for pass, salmon for fail, gold for not checked.
-            Color pass = Row.Status == 0 ? AsBuiltPanel.Teal : (Row.Status == 1 ? Color.Salmon : Color.Gold);
+            Color pass = Row.Status == CheckStatus.Pass ? AsBuiltPanel.Teal : (Row.Status == CheckStatus.Fail ? Color.Salmon : Color.Gold);
             TextAt(g, (Row.SurveyId ?? Row.Id) + "  ·  " + Row.State, 18, 12, pass, 13);
             float w = Width, h = Height, gy = h * 0.54f, cx = w * 0.5f;
             using (Pen grid = new Pen(Color.FromArgb(62, 90, 104)), refp = new Pen(AsBuiltPanel.Teal, 2), dev = new Pen(pass, 3))
@@ -69,7 +69,7 @@ namespace RenraRel.AsBuilt
                 // Rows without both a design and a measured point show only their note.
                 if (Row.Measured == null || Row.Design == null)
                 { TextAt(g, Row.Note, 20, 75, AsBuiltPanel.Muted); return; }
-                if (Job.Mode == 0)
+                if (Job.Mode == CheckMode.Piles)
                 {
                     // Scaling uses at least 10 mm so small errors are not blown up to full size.
                     // Example: a 400×300 control gives min(96, 72) = 72 px, and for a 3 mm error
@@ -87,7 +87,7 @@ namespace RenraRel.AsBuilt
                     TextAt(g, "Plan error  " + CheckEngine.F(Row.PlanMm.GetValueOrDefault()) + " mm", 18, h - 42, pass, 13);
                     TextAt(g, "○ design   × survey · deviation enlarged", 18, h - 22, AsBuiltPanel.Muted, 9);
                 }
-                else if (Job.Mode == 1)
+                else if (Job.Mode == CheckMode.Levels)
                 {
                     if (!Row.LevelMm.HasValue) { TextAt(g, Row.Note, 20, 75, AsBuiltPanel.Muted); return; }
                     double maxDev = Math.Max(10, Math.Abs(Row.LevelMm.Value));
@@ -219,7 +219,7 @@ namespace RenraRel.AsBuilt
         {
             // Only schema version 1 is accepted.
             if (j == null || j.Version != 1) throw new ArgumentException("Unsupported as-built project.");
-            if (j.Mode < 0 || j.Mode > 2) throw new ArgumentException("Choose a valid check type.");
+            if (j.Mode < CheckMode.Piles || j.Mode > CheckMode.Walls) throw new ArgumentException("Choose a valid check type.");
             ValidatePoints(j.Design); ValidatePoints(j.Survey);
             SiteChecks.Validate(j);
             // A null mapping is replaced so the calculation can iterate it.
@@ -230,7 +230,7 @@ namespace RenraRel.AsBuilt
         }
         static Dictionary<string, SurveyPoint> Index(List<SurveyPoint> list)
         { var d = new Dictionary<string, SurveyPoint>(StringComparer.OrdinalIgnoreCase); foreach (var p in list) d.Add(p.Id.Trim(), p); return d; }
-        static void State(CheckRow r, int s, string note) { r.Status = s; r.State = s == 0 ? "Within tolerance" : (s == 1 ? "Outside tolerance" : "Not checked"); r.Note = note; }
+        static void State(CheckRow r, int s, string note) { r.Status = s; r.State = s == CheckStatus.Pass ? "Within tolerance" : (s == CheckStatus.Fail ? "Outside tolerance" : "Not checked"); r.Note = note; }
         /// <summary>
         /// The order matches Mode values 0–2, which index this array.
         /// </summary>
@@ -241,22 +241,22 @@ namespace RenraRel.AsBuilt
             ValidateJob(j);
             // ValidateJob allows a zero tolerance, but calculation needs a positive one.
             if (j.ToleranceMm <= 0) throw new ArgumentException("Enter the project tolerance in millimetres (greater than zero).");
-            if (j.Mode == 1 && j.SurfaceMode == 0 && j.LevelPositionMm <= 0) throw new ArgumentException("Enter the maximum plan separation for a level comparison, in millimetres.");
+            if (j.Mode == CheckMode.Levels && j.SurfaceMode == 0 && j.LevelPositionMm <= 0) throw new ArgumentException("Enter the maximum plan separation for a level comparison, in millimetres.");
             if (!j.Confirmed) throw new ArgumentException("Confirm the coordinate system, matching and project limits first.");
             // The datum check returns before the point-count check, so it runs without imported
             // points.
-            if (j.Mode == 1 && j.SurfaceMode == 3) return DatumChecks.Calculate(j);
+            if (j.Mode == CheckMode.Levels && j.SurfaceMode == 3) return DatumChecks.Calculate(j);
             // Wall mode with segments may run without design points.
-            if ((j.Design.Count == 0 && !(j.Mode == 2 && j.Walls.Count > 0)) || j.Survey.Count == 0) throw new ArgumentException("Import both design and measured points.");
+            if ((j.Design.Count == 0 && !(j.Mode == CheckMode.Walls && j.Walls.Count > 0)) || j.Survey.Count == 0) throw new ArgumentException("Import both design and measured points.");
             // Surface level modes are handled by the site checks.
-            if (j.Mode == 1 && j.SurfaceMode > 0) return SiteChecks.Calculate(j);
+            if (j.Mode == CheckMode.Levels && j.SurfaceMode > 0) return SiteChecks.Calculate(j);
             // Wall mode with wall segments is handled by the site checks as well.
-            if (j.Mode == 2 && j.Walls.Count > 0) return SiteChecks.Calculate(j);
+            if (j.Mode == CheckMode.Walls && j.Walls.Count > 0) return SiteChecks.Calculate(j);
             var result = new CheckResult();
             // Both indexes key on trimmed IDs, ignoring case. Dictionary.Add throws if two IDs
             // collide under that rule.
             var design = Index(j.Design); var survey = Index(j.Survey); var used = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-            if (j.Mode == 2)
+            if (j.Mode == CheckMode.Walls)
             {
                 // Wall ends must both exist and must differ after trimming, ignoring case.
                 SurveyPoint a, b; if (!design.TryGetValue((j.WallA ?? "").Trim(), out a) || !design.TryGetValue((j.WallB ?? "").Trim(), out b) || string.Equals((j.WallA ?? "").Trim(), (j.WallB ?? "").Trim(), StringComparison.OrdinalIgnoreCase)) throw new ArgumentException("Select two different design points for wall start A and end B.");
@@ -274,7 +274,7 @@ namespace RenraRel.AsBuilt
                     // Points whose projection falls before A or beyond B are marked not checked
                     // rather than judged against an extended line. The tiny slack on t and on the
                     // tolerance lets values exactly on a boundary pass despite rounding.
-                    if (t < -.00000001 || t > ll + .00000001) State(row, 2, "Outside segment A–B; no extrapolated acceptance"); else State(row, Math.Abs(off * 1000) <= j.ToleranceMm + .0000001 ? 0 : 1, off > 0 ? "Left of A → B" : (off < 0 ? "Right of A → B" : "On design line"));
+                    if (t < -.00000001 || t > ll + .00000001) State(row, CheckStatus.NotChecked, "Outside segment A–B; no extrapolated acceptance"); else State(row, Math.Abs(off * 1000) <= j.ToleranceMm + .0000001 ? CheckStatus.Pass : CheckStatus.Fail, off > 0 ? "Left of A → B" : (off < 0 ? "Right of A → B" : "On design line"));
                     result.Rows.Add(row);
                 }
             }
@@ -290,7 +290,7 @@ namespace RenraRel.AsBuilt
                 // With no explicit mapping, a survey point with the same trimmed ID is used.
                 if (!mapped) sid = survey.ContainsKey(key) ? key : "";
                 var row = new CheckRow { Id = dp.Id, Design = dp, SurveyId = sid };
-                if(string.IsNullOrEmpty(sid)) { State(row, 2, "No measured point assigned"); result.Rows.Add(row); continue; }
+                if(string.IsNullOrEmpty(sid)) { State(row, CheckStatus.NotChecked, "No measured point assigned"); result.Rows.Add(row); continue; }
                 SurveyPoint s; if (!survey.TryGetValue(sid, out s)) throw new ArgumentException("Survey point " + sid + " assigned to " + dp.Id + " is missing.");
                 // A survey point may serve only one design point, whether it was mapped explicitly
                 // or matched by ID.
@@ -301,15 +301,15 @@ namespace RenraRel.AsBuilt
                 if(dp.H.HasValue && s.H.HasValue) row.LevelMm=(s.H.Value-dp.H.Value)*1000;
                 // Mode 0 judges the horizontal radial error only. The 1e-7 slack lets an error
                 // exactly equal to the tolerance pass.
-                if (j.Mode == 0) State(row, row.PlanMm.GetValueOrDefault() <= j.ToleranceMm + .0000001 && row.PlanMm.HasValue ? 0 : 1, "Horizontal centre position only; level not assessed");
-                else { if(!row.LevelMm.HasValue) State(row,2,"Design or measured height is missing"); else if(row.PlanMm.GetValueOrDefault() > j.LevelPositionMm + .0000001 && row.PlanMm.HasValue) State(row,2,"Positions differ by " + Math.Round(row.PlanMm.Value,0,MidpointRounding.AwayFromZero).ToString("0",CultureInfo.InvariantCulture)+" mm; exceeds level-position limit"); else State(row,Math.Abs(row.LevelMm.Value)<=j.ToleranceMm+.0000001?0:1,row.LevelMm.Value>0?"High":(row.LevelMm.Value<0?"Low":"On design level")); } result.Rows.Add(row);
+                if (j.Mode == CheckMode.Piles) State(row, row.PlanMm.GetValueOrDefault() <= j.ToleranceMm + .0000001 && row.PlanMm.HasValue ? CheckStatus.Pass : CheckStatus.Fail, "Horizontal centre position only; level not assessed");
+                else { if(!row.LevelMm.HasValue) State(row,CheckStatus.NotChecked,"Design or measured height is missing"); else if(row.PlanMm.GetValueOrDefault() > j.LevelPositionMm + .0000001 && row.PlanMm.HasValue) State(row,CheckStatus.NotChecked,"Positions differ by " + Math.Round(row.PlanMm.Value,0,MidpointRounding.AwayFromZero).ToString("0",CultureInfo.InvariantCulture)+" mm; exceeds level-position limit"); else State(row,Math.Abs(row.LevelMm.Value)<=j.ToleranceMm+.0000001?CheckStatus.Pass:CheckStatus.Fail,row.LevelMm.Value>0?"High":(row.LevelMm.Value<0?"Low":"On design level")); } result.Rows.Add(row);
             }
             // In point modes, every survey point left unused is reported as its own not-checked
             // row.
-            foreach (var s in j.Survey) if (!used.Contains(s.Id.Trim())) { var row = new CheckRow { Id = "Unmatched survey", SurveyId = s.Id, Measured = s }; State(row, 2, "Survey point has no design assignment"); result.Rows.Add(row); }
+            foreach (var s in j.Survey) if (!used.Contains(s.Id.Trim())) { var row = new CheckRow { Id = "Unmatched survey", SurveyId = s.Id, Measured = s }; State(row, CheckStatus.NotChecked, "Survey point has no design assignment"); result.Rows.Add(row); }
             }
             // Each row counts toward exactly one of the three totals, by status.
-            foreach (CheckRow r in result.Rows) { if (r.Status == 0) result.Within++; else if (r.Status == 1) result.Outside++; else result.Unchecked++; }
+            foreach (CheckRow r in result.Rows) { if (r.Status == CheckStatus.Pass) result.Within++; else if (r.Status == CheckStatus.Fail) result.Outside++; else result.Unchecked++; }
             return result;
         }
         /// <summary>
@@ -329,7 +329,7 @@ namespace RenraRel.AsBuilt
                 var a = new List<string> { Q(j.Project), Q(j.Drawing), Q(j.Revision), Q(j.Grid), Q(j.Engineer), Q(Modes[j.Mode]), Q(r.Utc.ToString("o", CultureInfo.InvariantCulture)),
                     Q(row.Id), Q(row.SurveyId), row.Design == null ? "" : F(row.Design.E), row.Design == null ? "" : F(row.Design.N), row.Design != null && row.Design.H.HasValue ? F(row.Design.H.Value) : "",
                     row.Measured == null ? "" : F(row.Measured.E), row.Measured == null ? "" : F(row.Measured.N), row.Measured != null && row.Measured.H.HasValue ? F(row.Measured.H.Value) : "",
-                    M(row.EastMm), M(row.NorthMm), row.PlanMm.HasValue ? F(row.PlanMm.Value) : "", M(row.LevelMm), M(row.OffsetMm), row.Chainage.HasValue ? F(row.Chainage.Value) : "", F(j.ToleranceMm), j.Mode == 1 && j.SurfaceMode == 0 ? F(j.LevelPositionMm) : "", Q(row.State), Q(row.Note), M(row.NormalMm), Q(row.Reference), Q(row.ReferenceGeometry), Q(j.Mode == 1 ? (j.SurfaceMode == 0 ? "Matched spot levels" : (j.SurfaceMode == 1 ? "TIN vertical level" : (j.SurfaceMode == 3 ? "Fixed design datum" : "TIN surface normal"))) : (j.Mode == 2 ? "Finite wall segment" : "Horizontal radial")) };
+                    M(row.EastMm), M(row.NorthMm), row.PlanMm.HasValue ? F(row.PlanMm.Value) : "", M(row.LevelMm), M(row.OffsetMm), row.Chainage.HasValue ? F(row.Chainage.Value) : "", F(j.ToleranceMm), j.Mode == CheckMode.Levels && j.SurfaceMode == 0 ? F(j.LevelPositionMm) : "", Q(row.State), Q(row.Note), M(row.NormalMm), Q(row.Reference), Q(row.ReferenceGeometry), Q(j.Mode == CheckMode.Levels ? (j.SurfaceMode == 0 ? "Matched spot levels" : (j.SurfaceMode == 1 ? "TIN vertical level" : (j.SurfaceMode == 3 ? "Fixed design datum" : "TIN surface normal"))) : (j.Mode == CheckMode.Walls ? "Finite wall segment" : "Horizontal radial")) };
                 sb.AppendLine(string.Join(",", a)); }
             return sb.ToString();
         }

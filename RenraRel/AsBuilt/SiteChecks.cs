@@ -75,16 +75,16 @@ namespace RenraRel.AsBuilt {
    }
    j.Confirmed=false;
   }
-  static void State(CheckRow r,int status,string note){r.Status=status;r.State=status==0?"Within tolerance":status==1?"Outside tolerance":"Not checked";r.Note=note;}
+  static void State(CheckRow r,int status,string note){r.Status=status;r.State=status==CheckStatus.Pass?"Within tolerance":status==CheckStatus.Fail?"Outside tolerance":"Not checked";r.Note=note;}
   public static CheckResult Calculate(CheckJob j) {
    Validate(j); var r=new CheckResult();
-   if(j.Mode==1) {
+   if(j.Mode==CheckMode.Levels) {
     if(!j.SurfaceReviewed) throw new ArgumentException("Review the design surface first: check triangles and exclude openings or unsupported areas.");
     var all=Surface(j); var surface=all.Where(t=>!t.Excluded).ToList(); if(surface.Count==0) throw new ArgumentException("The design surface has no included triangles.");
     foreach(SurveyPoint s in j.Survey) {
      var row=new CheckRow{Id="Surface",SurveyId=s.Id,Measured=s};
-     var hits=surface.Where(t=>Inside(t.Face,s.E,s.N)).ToList(); if(hits.Count==0) State(row,2,"Outside the reviewed surface or inside an excluded area");
-     else if(!s.H.HasValue) State(row,2,"Measured height is missing");
+     var hits=surface.Where(t=>Inside(t.Face,s.E,s.N)).ToList(); if(hits.Count==0) State(row,CheckStatus.NotChecked,"Outside the reviewed surface or inside an excluded area");
+     else if(!s.H.HasValue) State(row,CheckStatus.NotChecked,"Measured height is missing");
      else {var hit=hits[0]; var face=hit.Face; int no=all.IndexOf(hit)+1; double design=face.Height(new Vertex(s.E,s.N,0)); row.ReferenceGeometry=hit.Key;row.Reference="Triangle "+no;row.Id=row.Reference; row.Design=new SurveyPoint{Id=row.Reference,E=s.E,N=s.N,H=design}; row.LevelMm=(s.H.Value-design)*1000;
       // Plane normal n=(-p,-q,1): signed normal distance=(z-design z)/sqrt(1+p^2+q^2).
       double p=((face.B.Z-face.A.Z)*(face.C.Y-face.A.Y)-(face.C.Z-face.A.Z)*(face.B.Y-face.A.Y))/face.TwiceArea;
@@ -95,9 +95,9 @@ namespace RenraRel.AsBuilt {
       // Compares each containing triangle's slope by a 1 m finite difference; any difference means
       // the point lies on an edge between faces with differing slopes.
       bool ambiguous=hits.Any(other=>Math.Abs(other.Face.Height(new Vertex(s.E+1,s.N,0))-other.Face.Height(new Vertex(s.E,s.N,0))-p)>1e-8 || Math.Abs(other.Face.Height(new Vertex(s.E,s.N+1,0))-other.Face.Height(new Vertex(s.E,s.N,0))-q)>1e-8);
-      if(j.SurfaceMode==2&&ambiguous) State(row,2,"On a triangle edge with differing slopes; normal is ambiguous. Use vertical level check.");
-      else if(j.SurfaceMode==2&&!Inside(face,pe,pn)) State(row,2,"Normal projection leaves the containing triangle; use vertical check or review adjacent face");
-      else {row.NormalMm=Inside(face,pe,pn)?vertical/m*1000:null; double value=j.SurfaceMode==2?row.NormalMm.Value:row.LevelMm.Value; State(row,Math.Abs(value)<=j.ToleranceMm+1e-7?0:1,(j.SurfaceMode==2?"Surface normal":"Vertical level")+": "+(value>0?"high":value<0?"low":"on design")+" / "+row.Reference);}}
+      if(j.SurfaceMode==2&&ambiguous) State(row,CheckStatus.NotChecked,"On a triangle edge with differing slopes; normal is ambiguous. Use vertical level check.");
+      else if(j.SurfaceMode==2&&!Inside(face,pe,pn)) State(row,CheckStatus.NotChecked,"Normal projection leaves the containing triangle; use vertical check or review adjacent face");
+      else {row.NormalMm=Inside(face,pe,pn)?vertical/m*1000:null; double value=j.SurfaceMode==2?row.NormalMm.Value:row.LevelMm.Value; State(row,Math.Abs(value)<=j.ToleranceMm+1e-7?CheckStatus.Pass:CheckStatus.Fail,(j.SurfaceMode==2?"Surface normal":"Vertical level")+": "+(value>0?"high":value<0?"low":"on design")+" / "+row.Reference);}}
      r.Rows.Add(row);
     }
    } else {
@@ -106,16 +106,16 @@ namespace RenraRel.AsBuilt {
      var row=new CheckRow{Id="Wall",SurveyId=s.Id,Measured=s};
      string id;
      WallSegment w;
-     if(!j.WallMatches.TryGetValue(s.Id,out id)||string.IsNullOrEmpty(id)) {State(row,2,"No wall assigned; review the plan and assign a wall"); r.Rows.Add(row);continue;}
+     if(!j.WallMatches.TryGetValue(s.Id,out id)||string.IsNullOrEmpty(id)) {State(row,CheckStatus.NotChecked,"No wall assigned; review the plan and assign a wall"); r.Rows.Add(row);continue;}
      if(!by.TryGetValue(id,out w)) throw new ArgumentException("Assigned wall is missing: "+id);
      double along=Along(w,s),off=Offset(w,s); row.ReferenceGeometry="A="+CheckEngine.F(w.AE)+","+CheckEngine.F(w.AN)+"; B="+CheckEngine.F(w.BE)+","+CheckEngine.F(w.BN); row.Id=w.Id;row.Reference=w.Id+" / "+w.Layer;row.Chainage=along;row.OffsetMm=off;row.Design=new SurveyPoint{Id=w.Id,E=w.AE+along*(w.BE-w.AE)/w.Length,N=w.AN+along*(w.BN-w.AN)/w.Length};
      // Points beyond either end are never accepted, however small their offset.
-     if(along<-1e-8||along>w.Length+1e-8) State(row,2,"Beyond endpoints of "+w.Id+"; no extrapolated acceptance");
-     else State(row,Math.Abs(off)<=j.ToleranceMm+1e-7?0:1,w.Id+": "+(off>0?"left":off<0?"right":"on line")+" looking A to B");
+     if(along<-1e-8||along>w.Length+1e-8) State(row,CheckStatus.NotChecked,"Beyond endpoints of "+w.Id+"; no extrapolated acceptance");
+     else State(row,Math.Abs(off)<=j.ToleranceMm+1e-7?CheckStatus.Pass:CheckStatus.Fail,w.Id+": "+(off>0?"left":off<0?"right":"on line")+" looking A to B");
      r.Rows.Add(row);
     }
    }
-   foreach(CheckRow row in r.Rows) {if(row.Status==0)r.Within++;else if(row.Status==1)r.Outside++;else r.Unchecked++;}
+   foreach(CheckRow row in r.Rows) {if(row.Status==CheckStatus.Pass)r.Within++;else if(row.Status==CheckStatus.Fail)r.Outside++;else r.Unchecked++;}
    return r;
   }
  }

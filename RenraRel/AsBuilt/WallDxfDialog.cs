@@ -101,7 +101,7 @@ namespace RenraRel.AsBuilt {
             // Index 0 is the "(All layers)" entry.
             var keep = parsed.Walls.Where(w => layer.SelectedIndex == 0 || w.Layer == Convert.ToString(layer.SelectedItem)).ToList();
             foreach (var s in keep) list.Items.Add(s, false);
-            plan.Job = new CheckJob { Mode = 2, Walls = keep };
+            plan.Job = new CheckJob { Mode = CheckMode.Walls, Walls = keep };
             plan.Fit();
         }
     }

@@ -74,20 +74,20 @@ namespace RenraRel.CadChecks{public class CheckWindow:Form{readonly Document doc
  /// The caller's loading flag is saved and restored, so this can run inside Open. The datum is
  /// clamped to the control's ±100000 range because NumericUpDown throws on a value outside it.
  /// </summary>
- void SyncLevelControls(){bool old=loading;loading=true;try{CheckJob j=editor.Job;levelBar.Visible=j.Mode==1;levelChoice.SelectedIndex=j.SurfaceMode==3?1:j.SurfaceMode==0?0:2;datum.Value=(decimal)Math.Max(-100000,Math.Min(100000,j.DesignDatum));datum.Enabled=j.SurfaceMode==3;}finally{loading=old;}}
+ void SyncLevelControls(){bool old=loading;loading=true;try{CheckJob j=editor.Job;levelBar.Visible=j.Mode==CheckMode.Levels;levelChoice.SelectedIndex=j.SurfaceMode==3?1:j.SurfaceMode==0?0:2;datum.Value=(decimal)Math.Max(-100000,Math.Min(100000,j.DesignDatum));datum.Enabled=j.SurfaceMode==3;}finally{loading=old;}}
  void RefreshSaved(){saved.Rows.Clear();foreach(StoredCheck c in project.Checks)saved.Rows.Add(c.Job.CheckName,CheckEngine.Modes[c.Job.Mode],c.Job.Design.Count,c.Job.Survey.Count,c.Job.CheckId);status.Text=Path.GetFileName(doc.Name)+"  |  "+project.Checks.Count+" saved checks. Use Save check, then save the DWG (Ctrl+S).";}
  void ShowHome(){active=false;RefreshSaved();checkHost.Visible=false;home.Visible=true;home.BringToFront();}
  /// <summary>
  /// Level checks (mode 1) start by comparing points; other modes use SurfaceMode 1. The default
  /// name counts saved checks, so with 3 saved the new one is numbered 4.
  /// </summary>
- public void Start(int mode){if(active&&!CanLeave(true))return;Open(new StoredCheck{Job=new CheckJob{Mode=mode,SurfaceMode=mode==1?0:1,CheckName=CheckEngine.Modes[mode]+" "+(project.Checks.Count+1),Drawing=Path.GetFileName(doc.Name)},MetresPerUnit=1});}
+ public void Start(int mode){if(active&&!CanLeave(true))return;Open(new StoredCheck{Job=new CheckJob{Mode=mode,SurfaceMode=mode==CheckMode.Levels?0:1,CheckName=CheckEngine.Modes[mode]+" "+(project.Checks.Count+1),Drawing=Path.GetFileName(doc.Name)},MetresPerUnit=1});}
  /// <summary>
  /// Suppress change handlers while filling the controls, so loading a check doesn't mark it dirty
  /// or trigger the unit-reset prompt. The JSON round trip gives the editor its own copy, so edits
  /// leave the stored check untouched until Save.
  /// </summary>
- void Open(StoredCheck c){loading=true;try{scale=c.MetresPerUnit;units.SelectedIndex=scale==1?0:1;CheckJob j=new System.Web.Script.Serialization.JavaScriptSerializer().Deserialize<CheckJob>(new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(c.Job));editor.LoadJob(j);activeId=j.CheckId;checkName.Text=j.CheckName;levelBar.Visible=j.Mode==1;levelChoice.SelectedIndex=j.SurfaceMode==3?1:j.SurfaceMode==0?0:2;datum.Value=(decimal)Math.Max(-100000,Math.Min(100000,j.DesignDatum));datum.Enabled=j.SurfaceMode==3;active=true;home.Visible=false;checkHost.Visible=true;checkHost.BringToFront();}finally{loading=false;}}
+ void Open(StoredCheck c){loading=true;try{scale=c.MetresPerUnit;units.SelectedIndex=scale==1?0:1;CheckJob j=new System.Web.Script.Serialization.JavaScriptSerializer().Deserialize<CheckJob>(new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(c.Job));editor.LoadJob(j);activeId=j.CheckId;checkName.Text=j.CheckName;levelBar.Visible=j.Mode==CheckMode.Levels;levelChoice.SelectedIndex=j.SurfaceMode==3?1:j.SurfaceMode==0?0:2;datum.Value=(decimal)Math.Max(-100000,Math.Min(100000,j.DesignDatum));datum.Enabled=j.SurfaceMode==3;active=true;home.Visible=false;checkHost.Visible=true;checkHost.BringToFront();}finally{loading=false;}}
  /// <summary>
  /// The check is found by the id in the hidden fifth column, not by the row position.
  /// </summary>

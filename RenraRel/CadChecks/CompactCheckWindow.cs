@@ -100,7 +100,7 @@ namespace RenraRel.CadChecks {
         var value = Convert.ToString(row.Cells[1].Value);
         // "(not assigned)" is stored as an empty string, and ShowPairs reads an empty match back
         // as not assigned.
-        if (job.Mode == 2) job.WallMatches[left] = value == "(not assigned)" ? "" : value; else job.Matches[left] = value == "(not assigned)" ? "" : value;
+        if (job.Mode == CheckMode.Walls) job.WallMatches[left] = value == "(not assigned)" ? "" : value; else job.Matches[left] = value == "(not assigned)" ? "" : value;
         InvalidateResult();
       };
       // A combo cell raises DataError when its value is not among its items. The exception is
@@ -184,7 +184,7 @@ namespace RenraRel.CadChecks {
         // passed in.
         job = new JavaScriptSerializer().Deserialize<CheckJob>(new JavaScriptSerializer().Serialize(saved.Job));
         // The method list has no entry for SurfaceMode 2, so level checks saved with 2 open as 1.
-        if (job.Mode == 1 && job.SurfaceMode == 2) job.SurfaceMode = 1;
+        if (job.Mode == CheckMode.Levels && job.SurfaceMode == 2) job.SurfaceMode = 1;
         scale = saved.MetresPerUnit; kind.SelectedIndex = job.Mode; units.SelectedIndex = scale == 1 ? 0 : 1; name.Text = job.CheckName;
         // These controls show no decimals, so stored values are rounded half away from zero: 12.5
         // mm shows as 13. A stored value outside a control's range throws here.
@@ -203,14 +203,14 @@ namespace RenraRel.CadChecks {
       status.Text = "HOW TO USE\r\n1 Select design and survey objects with the buttons.\r\n2 Review pairs and enter the project tolerance in mm.\r\n3 Calculate + draw adds arrows and labels to this DWG. Insert table is optional.";
     }
     void RefreshMode() {
-      bool levels = job.Mode == 1, fixedDatum = levels && job.SurfaceMode == 3;
+      bool levels = job.Mode == CheckMode.Levels, fixedDatum = levels && job.SurfaceMode == 3;
       methodRow.Visible = levels; datumRow.Visible = fixedDatum; separationRow.Visible = levels && job.SurfaceMode == 0;
       // With a fixed datum there is no design geometry to pick; the datum value is the design.
       designPick.Enabled = designArea.Enabled = !fixedDatum;
-      designPick.Text = job.Mode == 2 ? "Pick wall line" : "Pick design"; designArea.Text = job.Mode == 2 ? "Wall area" : "Design area";
+      designPick.Text = job.Mode == CheckMode.Walls ? "Pick wall line" : "Pick design"; designArea.Text = job.Mode == CheckMode.Walls ? "Wall area" : "Design area";
       review.Text = levels && job.SurfaceMode > 0 && job.SurfaceMode < 3 ? "Review surface" : "Review pairs";
-      selected.Text = "Design: " + (job.Mode == 2 ? job.Walls.Count : job.Design.Count) + "    Survey: " + job.Survey.Count + "\r\nPick adds to the set. Area replaces that set.";
-      guide.Text = "Green = within tolerance   |   Red = outside\r\nCoordinates: metres. Results: millimetres.\r\n" + (job.Mode == 2 ? "Select the design wall face. Straight LINE / polyline only." : fixedDatum ? "Survey Z minus the design datum: positive HIGH, negative LOW." : job.Mode == 0 ? "Nearest centres are suggested. Ties and competing points need review." : "Use the same level datum for design and survey.");
+      selected.Text = "Design: " + (job.Mode == CheckMode.Walls ? job.Walls.Count : job.Design.Count) + "    Survey: " + job.Survey.Count + "\r\nPick adds to the set. Area replaces that set.";
+      guide.Text = "Green = within tolerance   |   Red = outside\r\nCoordinates: metres. Results: millimetres.\r\n" + (job.Mode == CheckMode.Walls ? "Select the design wall face. Straight LINE / polyline only." : fixedDatum ? "Survey Z minus the design datum: positive HIGH, negative LOW." : job.Mode == CheckMode.Piles ? "Nearest centres are suggested. Ties and competing points need review." : "Use the same level datum for design and survey.");
       ShowPairs();
     }
     public void SetSelection(bool design, List<SurveyPoint> points, bool append) {
@@ -229,11 +229,11 @@ namespace RenraRel.CadChecks {
       if (design) { job.Design = next; job.SurfaceReviewed = false; job.ExcludedFaces.Clear(); } else job.Survey = next;
       Suggest();
     }
-    void Suggest() { if (job.Mode == 2) SiteChecks.SuggestWalls(job); else if (job.Design.Count > 0) SiteChecks.SuggestBolts(job); InvalidateResult(); RefreshMode(); }
+    void Suggest() { if (job.Mode == CheckMode.Walls) SiteChecks.SuggestWalls(job); else if (job.Design.Count > 0) SiteChecks.SuggestBolts(job); InvalidateResult(); RefreshMode(); }
     void Pick(bool design, bool one) {
       // Hides the window while the user picks in the drawing.
       using (doc.Editor.StartUserInteraction(Handle)) {
-        if (design && job.Mode == 2) {
+        if (design && job.Mode == CheckMode.Walls) {
           var selection = doc.Editor.GetSelection(new PromptSelectionOptions { SingleOnly = one, SinglePickInSpace = one, MessageForAdding = "\nSelect design wall LINE / straight POLYLINE; Enter finishes area selection: " }, new SelectionFilter(new[] { new TypedValue(0, "LINE,LWPOLYLINE") }));
           if (selection.Status != PromptStatus.OK) return;
           var walls = new List<WallSegment>();
@@ -252,7 +252,7 @@ namespace RenraRel.CadChecks {
     }
     void Review() {
       // Only surface modes 1 and 2 have a review dialog. Other modes review in the pair grid.
-      if (job.Mode == 1 && job.SurfaceMode > 0 && job.SurfaceMode < 3) {
+      if (job.Mode == CheckMode.Levels && job.SurfaceMode > 0 && job.SurfaceMode < 3) {
         Pull();
         using (var review = new ReferenceReview(job)) { Autodesk.AutoCAD.ApplicationServices.Application.ShowModalDialog(review); }
         InvalidateResult();
@@ -262,12 +262,12 @@ namespace RenraRel.CadChecks {
       loading = true;
       try {
         pairs.Columns.Clear(); pairs.Rows.Clear();
-        pairs.Columns.Add("id", job.Mode == 2 ? "Survey point" : "Design point"); pairs.Columns[0].ReadOnly = true;
-        var column = new DataGridViewComboBoxColumn { HeaderText = job.Mode == 2 ? "Design wall" : "Survey point", FlatStyle = FlatStyle.Flat };
-        column.Items.Add("(not assigned)"); foreach (string id in job.Mode == 2 ? job.Walls.Select(w => w.Id) : job.Survey.Select(p => p.Id)) column.Items.Add(id);
+        pairs.Columns.Add("id", job.Mode == CheckMode.Walls ? "Survey point" : "Design point"); pairs.Columns[0].ReadOnly = true;
+        var column = new DataGridViewComboBoxColumn { HeaderText = job.Mode == CheckMode.Walls ? "Design wall" : "Survey point", FlatStyle = FlatStyle.Flat };
+        column.Items.Add("(not assigned)"); foreach (string id in job.Mode == CheckMode.Walls ? job.Walls.Select(w => w.Id) : job.Survey.Select(p => p.Id)) column.Items.Add(id);
         pairs.Columns.Add(column); pairs.Columns.Add("note", "Assignment"); pairs.Columns[2].ReadOnly = true;
         // Every surface mode, the fixed datum included, lists survey Z values only, read-only.
-        if (job.Mode == 1 && job.SurfaceMode > 0) {
+        if (job.Mode == CheckMode.Levels && job.SurfaceMode > 0) {
           pairs.Columns.Clear();
           pairs.Columns.Add("id", "Survey point"); pairs.Columns.Add("z", "Measured Z (m)");
           pairs.ReadOnly = true;
@@ -276,7 +276,7 @@ namespace RenraRel.CadChecks {
           pairs.ReadOnly = false;
           // For walls, each survey point is assigned a wall. Otherwise, each design point is
           // assigned a survey point.
-          foreach (string id in job.Mode == 2 ? job.Survey.Select(p => p.Id) : job.Design.Select(p => p.Id)) { string m; (job.Mode == 2 ? job.WallMatches : job.Matches).TryGetValue(id, out m); pairs.Rows.Add(id, string.IsNullOrEmpty(m) ? "(not assigned)" : m, string.IsNullOrEmpty(m) ? "Needs review" : "Review pair"); }
+          foreach (string id in job.Mode == CheckMode.Walls ? job.Survey.Select(p => p.Id) : job.Design.Select(p => p.Id)) { string m; (job.Mode == CheckMode.Walls ? job.WallMatches : job.Matches).TryGetValue(id, out m); pairs.Rows.Add(id, string.IsNullOrEmpty(m) ? "(not assigned)" : m, string.IsNullOrEmpty(m) ? "Needs review" : "Review pair"); }
         }
       } finally { loading = false; }
       pairs.Visible = true; results.Visible = false; registerTitle.Text = "REVIEW POINT PAIRS";
@@ -284,18 +284,18 @@ namespace RenraRel.CadChecks {
     public CheckResult CalculateOnly() {
       Pull();
       if (string.IsNullOrWhiteSpace(job.CheckName)) throw new ArgumentException("Enter a check name.");
-      if (job.Mode == 1 && job.SurfaceMode > 0 && job.SurfaceMode < 3 && !job.SurfaceReviewed) throw new ArgumentException("Review the design surface before calculating.");
+      if (job.Mode == CheckMode.Levels && job.SurfaceMode > 0 && job.SurfaceMode < 3 && !job.SurfaceReviewed) throw new ArgumentException("Review the design surface before calculating.");
       result = CheckEngine.Calculate(job);
       ShowResults();
       return result;
     }
     void ShowResults() {
       results.Columns.Clear(); results.Rows.Clear();
-      foreach (string c in new[] { "Design / reference", "Survey", job.Mode == 0 ? "Plan mm" : job.Mode == 1 ? "Level mm" : "Offset mm", "Result" }) results.Columns.Add(c, c);
+      foreach (string c in new[] { "Design / reference", "Survey", job.Mode == CheckMode.Piles ? "Plan mm" : job.Mode == CheckMode.Levels ? "Level mm" : "Offset mm", "Result" }) results.Columns.Add(c, c);
       foreach (CheckRow r in result.Rows) {
         int row = results.Rows.Add(r.Id, r.SurveyId, DrawingOutput.ValueText(job, r), r.State);
-        // Status 0 is green, 1 is red, anything else amber for items not checked.
-        results.Rows[row].DefaultCellStyle.ForeColor = r.Status == 0 ? Color.FromArgb(103, 220, 155) : r.Status == 1 ? Color.FromArgb(255, 120, 130) : Color.FromArgb(246, 195, 90);
+        // Pass is green, Fail is red, anything else amber for items not checked.
+        results.Rows[row].DefaultCellStyle.ForeColor = r.Status == CheckStatus.Pass ? Color.FromArgb(103, 220, 155) : r.Status == CheckStatus.Fail ? Color.FromArgb(255, 120, 130) : Color.FromArgb(246, 195, 90);
       }
       results.Visible = true; pairs.Visible = false; registerTitle.Text = "RESULTS (mm)"; table.Enabled = true;
       status.Text = result.Within + " within tolerance    |    " + result.Outside + " outside    |    " + result.Unchecked + " not checked\r\n" +

@@ -31,7 +31,7 @@ public static class DrawingOutput
         var baseName = "IC-ASBUILT-" + (job.Mode==CheckMode.Piles ? "PILES" : job.Mode==CheckMode.Levels ? "LEVELS" : "WALLS");
         var layers = new Dictionary<int, ObjectId>();
         for (int i=0;i<3;i++) {
-            var name = baseName + (i==0?"-PASS":i==1?"-FAIL":"-NOT-CHECKED");
+            var name = baseName + (i==CheckStatus.Pass?"-PASS":i==CheckStatus.Fail?"-FAIL":"-NOT-CHECKED");
             ObjectId id;
             if (table.Has(name))
             {
@@ -40,13 +40,13 @@ public static class DrawingOutput
                 // Throwing here disposes the transaction before anything is drawn.
                 if (existing.IsLocked || existing.IsOff || existing.IsFrozen) throw new ArgumentException("Output layer is locked, off or frozen: "+name+". Choose its visibility in AutoCAD before placing results.");
             }
-            else { table.UpgradeOpen(); var record = new LayerTableRecord { Name = name, Color = Color.FromColorIndex(ColorMethod.ByAci, (short)(i==0?3:i==1?1:2)) }; id = table.Add(record); tr.AddNewlyCreatedDBObject(record, true); }
+            else { table.UpgradeOpen(); var record = new LayerTableRecord { Name = name, Color = Color.FromColorIndex(ColorMethod.ByAci, (short)(i==CheckStatus.Pass?3:i==CheckStatus.Fail?1:2)) }; id = table.Add(record); tr.AddNewlyCreatedDBObject(record, true); }
             layers[i]=id;
         }
         var space = (BlockTableRecord)tr.GetObject(db.CurrentSpaceId, OpenMode.ForWrite);
-        // State 0 is pass, 1 fail and 2 not checked. The colour repeats the layer colour, and each
-        // entity is tagged with the check id so a later run can replace it.
-        Action<Entity,int> add=(e,state)=>{e.LayerId=layers[state];e.Color=Color.FromColorIndex(ColorMethod.ByAci, (short)(state==0?3:state==1?1:2));space.AppendEntity(e);tr.AddNewlyCreatedDBObject(e,true);
+        // The state is the row's CheckStatus, which picks the layer. The colour repeats the layer
+        // colour, and each entity is tagged with the check id so a later run can replace it.
+        Action<Entity,int> add=(e,state)=>{e.LayerId=layers[state];e.Color=Color.FromColorIndex(ColorMethod.ByAci, (short)(state==CheckStatus.Pass?3:state==CheckStatus.Fail?1:2));space.AppendEntity(e);tr.AddNewlyCreatedDBObject(e,true);
             using var xd=new ResultBuffer(new TypedValue((int)DxfCode.ExtendedDataRegAppName,appName),new TypedValue((int)DxfCode.ExtendedDataAsciiString,job.CheckId));
             e.XData=xd;
             created.Add(e.ObjectId);};
@@ -60,13 +60,13 @@ public static class DrawingOutput
             // The label sits at the arrow midpoint, offset 0.8 text heights to the side with
             // positive Y. Its rotation is folded into -90..90 degrees so it never reads upside
             // down; an arrow pointing west gets rotation 0.
-            if (row.Status != 2 && row.Design is not null && row.Measured is not null && job.Mode is CheckMode.Piles or CheckMode.Walls) { var D = new Point3d(row.Design.E/scale,row.Design.N/scale,0); var direction=A-D; if(direction.Length>0.0000000001) { AddArrow(D,A,text,row.Status,add,0.015/scale); var normal=new Vector3d(-direction.Y,direction.X,0).GetNormal(); if(normal.Y<0)normal=-normal; ann=D+direction*0.5+normal*text*0.8; attach=AttachmentPoint.MiddleCenter; rotation=Math.Atan2(direction.Y,direction.X); if(rotation>Math.PI/2)rotation-=Math.PI; if(rotation<-Math.PI/2)rotation+=Math.PI; } else add(new Circle(A,Vector3d.ZAxis,0.003/scale),row.Status); }
+            if (row.Status != CheckStatus.NotChecked && row.Design is not null && row.Measured is not null && job.Mode is CheckMode.Piles or CheckMode.Walls) { var D = new Point3d(row.Design.E/scale,row.Design.N/scale,0); var direction=A-D; if(direction.Length>0.0000000001) { AddArrow(D,A,text,row.Status,add,0.015/scale); var normal=new Vector3d(-direction.Y,direction.X,0).GetNormal(); if(normal.Y<0)normal=-normal; ann=D+direction*0.5+normal*text*0.8; attach=AttachmentPoint.MiddleCenter; rotation=Math.Atan2(direction.Y,direction.X); if(rotation>Math.PI/2)rotation-=Math.PI; if(rotation<-Math.PI/2)rotation+=Math.PI; } else add(new Circle(A,Vector3d.ZAxis,0.003/scale),row.Status); }
             if(job.Mode==CheckMode.Levels) add(new Circle(A,Vector3d.ZAxis,0.003/scale),row.Status);
-            var body = row.Status==2 ? "NOT CHECKED" : ValueText(job,row) + " mm" + (job.Mode==CheckMode.Levels ? (row.LevelMm>0 ? " HIGH" : row.LevelMm<0 ? " LOW" : " LEVEL") : "");
+            var body = row.Status==CheckStatus.NotChecked ? "NOT CHECKED" : ValueText(job,row) + " mm" + (job.Mode==CheckMode.Levels ? (row.LevelMm>0 ? " HIGH" : row.LevelMm<0 ? " LOW" : " LEVEL") : "");
             add(new MText { Location=ann, TextHeight=text, Width=0, Contents=Escape(body), Attachment=attach, Normal=Vector3d.ZAxis, Rotation=rotation, TextStyleId=db.Textstyle }, row.Status);
         }
         // The table is placed on the pass layer. Layout is generated after it is appended.
-        if (insertTable) { var report = CadReportTable.Build(db, tr, job, result, text, tablePoint); add(report, 0); report.GenerateLayout(); report.RecomputeTableBlock(true); }
+        if (insertTable) { var report = CadReportTable.Build(db, tr, job, result, text, tablePoint); add(report, CheckStatus.Pass); report.GenerateLayout(); report.RecomputeTableBlock(true); }
         // Old output is erased only after the new output exists, in the same transaction, so an
         // exception leaves the earlier result untouched. Only entities in this database, not yet
         // erased and tagged with this check id are erased.
@@ -81,7 +81,7 @@ public static class DrawingOutput
     /// Piles and walls show the magnitude only. Not-checked rows or missing values give an empty
     /// string.
     /// </summary>
-    public static string ValueText(CheckJob job,CheckRow row){var value=job.Mode==CheckMode.Piles?row.PlanMm:job.Mode==CheckMode.Levels?row.LevelMm:row.OffsetMm;return row.Status==2||!value.HasValue?"":job.Mode==CheckMode.Levels?CheckEngine.M(value):Mm(Math.Abs(value.Value));}
+    public static string ValueText(CheckJob job,CheckRow row){var value=job.Mode==CheckMode.Piles?row.PlanMm:job.Mode==CheckMode.Levels?row.LevelMm:row.OffsetMm;return row.Status==CheckStatus.NotChecked||!value.HasValue?"":job.Mode==CheckMode.Levels?CheckEngine.M(value):Mm(Math.Abs(value.Value));}
     /// <summary>
     /// The gap is clamped to 0..20% of the length, and the head to 0.65h or 45% of what remains.
     /// For l=1, gap 0.015 and h 0.25, the head is 0.1625 long. The Solid repeats its last point to
@@ -141,7 +141,7 @@ public static class CadReportTable
         string[] header=levels?new[]{"Design / reference","Survey ID","Design level (m)","Survey level (m)","Height (mm)","Limit (mm)","Result","Note"}:new[]{"Design / reference","Survey ID","Deviation (mm)","Limit (mm)","Result","Note"};
         double[] width=levels?new double[]{16,13,17,17,13,10,14,26}:new double[]{14,12,15,10,14,28};
         // The note column appears only for walls or when some row is not checked.
-        var includeNote=job.Mode==CheckMode.Walls || result.Rows.Any(row=>row.Status==2);
+        var includeNote=job.Mode==CheckMode.Walls || result.Rows.Any(row=>row.Status==CheckStatus.NotChecked);
         if(!includeNote){header=header.Take(header.Length-1).ToArray();width=width.Take(width.Length-1).ToArray();}
         // The Result column index; columns 2 up to it hold right-aligned numbers.
         var resultColumn=includeNote?header.Length-2:header.Length-1;
@@ -160,15 +160,15 @@ public static class CadReportTable
         for(int c=0;c<columns;c++){table.Cells[2,c].TextString=header[c];Paint(table.Cells[2,c],bFont,h,Ink,Header,c>=2&&c<resultColumn?CellAlignment.MiddleRight:(c==resultColumn?CellAlignment.MiddleCenter:CellAlignment.MiddleLeft));}table.Rows[2].Height=h*2.8;
         for(int r=0;r<result.Rows.Count;r++)
         {
-            var row=result.Rows[r];string verdict=row.Status==0?"PASS":row.Status==1?"FAIL":"NOT CHECKED";
+            var row=result.Rows[r];string verdict=row.Status==CheckStatus.Pass?"PASS":row.Status==CheckStatus.Fail?"FAIL":"NOT CHECKED";
             string[] values=levels?new[]{row.Id,row.SurveyId,row.Design?.H is double dh?CheckEngine.F(dh):"",row.Measured?.H is double mh?CheckEngine.F(mh):"",DrawingOutput.ValueText(job,row),DrawingOutput.Mm(job.ToleranceMm),verdict,row.Note}:new[]{row.Id,row.SurveyId,DrawingOutput.ValueText(job,row),DrawingOutput.Mm(job.ToleranceMm),verdict,row.Note};
             // Checked pile rows get an empty note.
-            if(!includeNote)values=values.Take(values.Length-1).ToArray(); else if(row.Status!=2&&job.Mode==CheckMode.Piles)values[^1]="";
+            if(!includeNote)values=values.Take(values.Length-1).ToArray(); else if(row.Status!=CheckStatus.NotChecked&&job.Mode==CheckMode.Piles)values[^1]="";
             int lines=1;
             // The line estimate is chars*0.65/(width-1.5). A 40-character note in width 26 gives 2
             // lines, so the row is 3.7h high.
             for(int c=0;c<columns;c++){table.Cells[r+3,c].TextString=Safe(values[c]);lines=Math.Max(lines,(int)Math.Ceiling((values[c]??"").Length*.65/(width[c]-1.5)));}table.Rows[r+3].Height=h*Math.Max(2.6,lines*1.3+1.1);
-            Paint(table.Cells[r+3,resultColumn],bFont,h,row.Status==0?C(24,100,61):row.Status==1?C(164,37,46):C(133,91,14),row.Status==0?C(229,242,232):row.Status==1?C(251,232,234):C(255,245,218),CellAlignment.MiddleCenter);
+            Paint(table.Cells[r+3,resultColumn],bFont,h,row.Status==CheckStatus.Pass?C(24,100,61):row.Status==CheckStatus.Fail?C(164,37,46):C(133,91,14),row.Status==CheckStatus.Pass?C(229,242,232):row.Status==CheckStatus.Fail?C(251,232,234):C(255,245,218),CellAlignment.MiddleCenter);
         }
         table.Cells[lastContent,0].TextString=levels?"Levels in metres (0.000). Differences in whole mm. Pass/fail uses unrounded differences.":"Horizontal 2D deviations in whole mm. Heights excluded. Pass/fail uses unrounded differences.";Paint(table.Cells[lastContent,0],rFont,h*.8,C(84,103,114),Pale,CellAlignment.MiddleLeft);table.Rows[lastContent].Height=h*2.4;
         return table;
