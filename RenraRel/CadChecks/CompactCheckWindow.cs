@@ -234,7 +234,7 @@ namespace RenraRel.CadChecks {
       // Hides the window while the user picks in the drawing.
       using (doc.Editor.StartUserInteraction(Handle)) {
         if (design && job.Mode == CheckMode.Walls) {
-          var selection = doc.Editor.GetSelection(new PromptSelectionOptions { SingleOnly = one, SinglePickInSpace = one, MessageForAdding = "\nSelect design wall LINE / straight POLYLINE; Enter finishes area selection: " }, new SelectionFilter(new[] { new TypedValue(0, "LINE,LWPOLYLINE") }));
+          var selection = doc.Editor.GetSelection(new PromptSelectionOptions { SingleOnly = one, SinglePickInSpace = one, MessageForAdding = "\nSelect design wall LINE / straight POLYLINE; Enter finishes area selection: " }, new SelectionFilter(new[] { new TypedValue((int)DxfCode.Start, "LINE,LWPOLYLINE") }));
           if (selection.Status != PromptStatus.OK) return;
           var walls = new List<WallSegment>();
           using (Transaction t = doc.TransactionManager.StartTransaction()) foreach (var id in selection.Value.GetObjectIds()) walls.AddRange(CadGeometry.ReadWalls((Entity)t.GetObject(id, OpenMode.ForRead), scale));

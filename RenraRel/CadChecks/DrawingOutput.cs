@@ -13,7 +13,7 @@ public static class DrawingOutput
     /// Matches any string in this application's XData, so only entities tagged with the same check
     /// id count as owned.
     /// </summary>
-    public static bool Owns(Entity entity, string checkId) { using var b = entity.GetXDataForApplication("IC_ASBUILT_V4") ; return b is not null && b.AsArray().Any(v => v.TypeCode == 1000 && Convert.ToString(v.Value) == checkId); }
+    public static bool Owns(Entity entity, string checkId) { using var b = entity.GetXDataForApplication("IC_ASBUILT_V4") ; return b is not null && b.AsArray().Any(v => v.TypeCode == (int)DxfCode.ExtendedDataAsciiString && Convert.ToString(v.Value) == checkId); }
     public static List<ObjectId> Write(Database db, CheckJob job, CheckResult result, double scale, double textMetres, Point3d tablePoint, bool annotations = true, bool insertTable = true, IEnumerable<ObjectId>? replace = null)
     {
         var created = new List<ObjectId>();
