@@ -68,6 +68,6 @@ namespace RenraRel.AsBuilt{partial class AsBuiltPanel{
  /// Only project, engineer and grid carry over to the new job. Dirty is set after LoadJob because
  /// LoadJob clears it.
  /// </summary>
- public bool TryChangeType(int mode, bool confirmed){if(!confirmed||mode==Job.Mode)return false;Pull();CheckJob replacement=new CheckJob{Mode=mode,SurfaceMode=1,Project=Job.Project,Engineer=Job.Engineer,Grid=Job.Grid,CheckName=CheckEngine.Modes[mode]};LoadJob(replacement);dirty=true;return true;}
+ public bool TryChangeType(int mode, bool confirmed){if(!confirmed||mode==Job.Mode)return false;Pull();LoadJob(new CheckJob{Mode=mode,SurfaceMode=1,Project=Job.Project,Engineer=Job.Engineer,Grid=Job.Grid,CheckName=CheckEngine.Modes[mode]});dirty=true;return true;}
  string lastJobFile="";
 }}

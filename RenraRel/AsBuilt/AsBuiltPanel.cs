@@ -40,7 +40,7 @@ loading=true;Mode.SelectedIndex=0;loading=false;RefreshData();Resize+=delegate{b
  /// <summary>
  /// LoadJob opens the first tab. This moves straight to the match tab instead.
  /// </summary>
- public void LoadSiteExample(int mode){if(!Replace())return;CheckJob job=SiteExample(mode);LoadJob(job);Tabs.SelectedIndex=1;dirty=false;}
+ public void LoadSiteExample(int mode){if(!Replace())return;LoadJob(SiteExample(mode));Tabs.SelectedIndex=1;dirty=false;}
  /// <summary>
  /// Mode 0 renames the survey shots so their IDs no longer equal the design IDs, so pairing has to
  /// come from proximity. In mode 1, S104 at E=1012 lies outside the 1000–1010 easting span of the
@@ -51,7 +51,7 @@ loading=true;Mode.SelectedIndex=0;loading=false;RefreshData();Resize+=delegate{b
  /// Confirm is ticked under the loading guard so its CheckedChanged handler does not clear results
  /// or mark the job dirty.
  /// </summary>
- public void LoadExample(int mode){if(!Replace())return;CheckJob example=Example(mode);LoadJob(example);loading=true;Confirm.Checked=true;loading=false;Tabs.SelectedIndex=1;dirty=false;}
+ public void LoadExample(int mode){if(!Replace())return;LoadJob(Example(mode));loading=true;Confirm.Checked=true;loading=false;Tabs.SelectedIndex=1;dirty=false;}
  /// <summary>
  /// The example tolerance is 5 mm for levels (mode 1) and 10 mm for the other types.
  /// </summary>
