@@ -19,11 +19,8 @@ namespace RenraRel.Workspace {
    grid=new ColourGrid{Bounds=new Rectangle(20,58,390,442),Selected=selected}; grid.Chosen+=i=>{Selected=i;preview.Index=i;};Controls.Add(grid);
    // Disabled so it only shows the current choice and cannot open a nested palette.
    preview=new ColourButton{Index=selected,Bounds=new Rectangle(20,510,180,32),Enabled=false};Controls.Add(preview);
-   var bylayer=new ColourButton{Index=256,Bounds=new Rectangle(210,510,200,32)};
-   var byblock=new ColourButton{Index=0,Bounds=new Rectangle(210,548,200,32)};
-   var layer=new Button{Text="▧  ByLayer",Bounds=bylayer.Bounds,BackColor=Skin.Panel,ForeColor=Skin.Ink,FlatStyle=FlatStyle.Flat};
-   var block=new Button{Text="▧  ByBlock",Bounds=byblock.Bounds,BackColor=Skin.Panel,ForeColor=Skin.Ink,FlatStyle=FlatStyle.Flat};
-   bylayer.Dispose();byblock.Dispose();
+   var layer=new Button{Text="▧  ByLayer",Bounds=new Rectangle(210,510,200,32),BackColor=Skin.Panel,ForeColor=Skin.Ink,FlatStyle=FlatStyle.Flat};
+   var block=new Button{Text="▧  ByBlock",Bounds=new Rectangle(210,548,200,32),BackColor=Skin.Panel,ForeColor=Skin.Ink,FlatStyle=FlatStyle.Flat};
    // ByLayer and ByBlock go through Select, because the grid itself only ever chooses 1 to 255.
    layer.Click+=(s,e)=>Select(256);block.Click+=(s,e)=>Select(0);Controls.Add(layer);Controls.Add(block);
    // Enter triggers this through AcceptButton. Esc closes as Cancel through CancelButton.

@@ -67,8 +67,8 @@ namespace RenraRel.Workspace {
    var stations=new List<double>(); foreach(var p in SetOut(spacing,0,0,true)) stations.Add(p.Station); foreach(var a in anchors) stations.Add(a.Station); stations.Sort();
    var points=new List<WPoint>(); double last=-1;
    // B is the first anchor at or beyond s, capped at the last one. XY is on the centreline.
-   foreach(double s in stations){ if(s-last<1e-7)continue; last=s; int i=1;while(i<anchors.Count-1&&anchors[i].Station<s)i++;var A=anchors[i-1];var B=anchors[i];double Ax=A.Level-A.Offset*crossfallPercent/100;
-    double Bx=B.Level-B.Offset*crossfallPercent/100;double z=Ax+(Bx-Ax)*(s-A.Station)/(B.Station-A.Station);var w=At(s);points.Add(new WPoint(w.X,w.Y,z)); }
+   foreach(double s in stations){ if(s-last<1e-7)continue; last=s; int i=1;while(i<anchors.Count-1&&anchors[i].Station<s)i++;var A=anchors[i-1];var B=anchors[i];double levelA=A.Level-A.Offset*crossfallPercent/100;
+    double levelB=B.Level-B.Offset*crossfallPercent/100;double z=levelA+(levelB-levelA)*(s-A.Station)/(B.Station-A.Station);var w=At(s);points.Add(new WPoint(w.X,w.Y,z)); }
    return points;
   }
  }

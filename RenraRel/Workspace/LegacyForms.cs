@@ -38,7 +38,7 @@ public class LegacyWindow : Form {
   }
   // index copies n so each click handler keeps its own action number. Actions styled MAIN get the
   // highlighted background.
-  var cmds=SExpression.List(model[3]); for(int n=0;n<cmds.Count;n++){int index=n;var gc=SExpression.List(cmds[n]);var b=new DesktopButton{Text=SExpression.Text(gc[0]),Width=165,Height=38,Margin=new Padding(4),BackColor=SExpression.Text(gc[1]).Equals("MAIN",StringComparison.OrdinalIgnoreCase)?Color.FromArgb(0,122,126):Skin.Panel};b.Click+=(s,e)=>Submit(index);actions.Controls.Add(b);}
+  var cmds=SExpression.List(model[3]); for(int n=0;n<cmds.Count;n++){int index=n;var action=SExpression.List(cmds[n]);var b=new DesktopButton{Text=SExpression.Text(action[0]),Width=165,Height=38,Margin=new Padding(4),BackColor=SExpression.Text(action[1]).Equals("MAIN",StringComparison.OrdinalIgnoreCase)?Color.FromArgb(0,122,126):Skin.Panel};b.Click+=(s,e)=>Submit(index);actions.Controls.Add(b);}
   var close=new DesktopButton{Text="Close",Width=100,Height=38,Margin=new Padding(4)};close.Click+=(s,e)=>Close();actions.Controls.Add(close);CancelButton=close;
   // The double-click action is found by exact, case-sensitive caption match. Without a match,
   // double-clicking does nothing.
